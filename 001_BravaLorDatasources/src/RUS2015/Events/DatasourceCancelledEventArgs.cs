@@ -1,0 +1,9 @@
+namespace BravaLor.Datasources.RUS2015.Events
+{
+    /// <summary>
+    /// Raised when a run is cancelled.
+    /// </summary>
+    public class DatasourceCancelledEventArgs : DatasourceEventArgs
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using CookComputing.XmlRpc;
+
+namespace RUCS2017DatasourceOdoo.Models
+{
+    [XmlRpcUrl("~/xmlrpc/2/object")]
+    internal class OdooSearchRead : XmlRpcClientProtocol
+    {
+        /// <summary>
+        /// The domain is passed positionally and Params2 as the keyword struct. The reply must be
+        /// an array of structs, or the cast throws.
+        /// </summary>
+        [XmlRpcMethod("execute_kw")]
+        public XmlRpcStruct[] GetRecords
+          (string db, string uid, string password, string modelName, string methodName, string[][][] Params, object Params2)
+          => (XmlRpcStruct[])Invoke(nameof(GetRecords), new object[] { db, uid, password, modelName, methodName, Params, Params2 });
+    }
+}
