@@ -32,7 +32,7 @@ namespace RUCS2017DatasourceSoldeDex
 
                 // Progress reports the rows collected so far against the caller's total, which may
                 // be null.
-                FireProgressInfoEvent(TDatasourceStatusEnum.QueryingAll, aList.Count, aTotal);
+                FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, aList.Count, aTotal);
             }
             catch (Exception e)
             {
@@ -127,9 +127,9 @@ namespace RUCS2017DatasourceSoldeDex
 
         protected override void CreateDatasourceFields()
         {
-            AddDatasourceField(new TDatasourceField { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.Search, Disabled = false });
-            AddDatasourceField(new TDatasourceField { Identifier = "Name", FieldLabel = "Name", FieldType = TDatasourceFieldTypeEnum.String, Disabled = false });
-            AddDatasourceField(new TDatasourceField { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.Popup, Disabled = false });
+            AddDatasourceField(new TDatasourceField { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.PhoneNumber, Disabled = false });
+            AddDatasourceField(new TDatasourceField { Identifier = "Name", FieldLabel = "Name", FieldType = TDatasourceFieldTypeEnum.Name, Disabled = false });
+            AddDatasourceField(new TDatasourceField { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.Uri, Disabled = false });
         }
 
         /// <summary>

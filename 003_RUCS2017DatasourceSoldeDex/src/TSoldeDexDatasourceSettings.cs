@@ -1,5 +1,3 @@
-using RUCS2017DatasourceBase;
-
 namespace RUCS2017DatasourceSoldeDex
 {
     /// <summary>

@@ -62,7 +62,7 @@ namespace RUCS2017DatasourceBusinessCentral
                 while ((aList.Count < aRequestSize) && (!mContactsDone))
                 {
                     AddDatasourceRowsContacts(aList);
-                    this.FireProgressInfoEvent(TDatasourceStatusEnum.dssValues, mContactIndex, aTotal);
+                    this.FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, mContactIndex, aTotal);
                 }
             }
             catch (Exception e)
@@ -71,7 +71,7 @@ namespace RUCS2017DatasourceBusinessCentral
                 // the original exception type and stack are not kept.
                 this.FailReason = "Error querying contacts: " + e.Message;
                 this.Failed = true;
-                this.FireLogEvent(TDatasourceLogLevelEnum.dlError, this.FailReason);
+                this.FireLogEvent(TDatasourceLogLevelEnum.Error, this.FailReason);
                 throw new Exception(this.FailReason);
             }
 
@@ -215,16 +215,16 @@ namespace RUCS2017DatasourceBusinessCentral
         /// </summary>
         protected override void CreateDatasourceFields()
         {
-            AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.dftPhone, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.dftName, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.dftOrganization, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.dftEMail, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "Address", FieldLabel = "Address", FieldType = TDatasourceFieldTypeEnum.dftAddress, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "City", FieldLabel = "City", FieldType = TDatasourceFieldTypeEnum.dftCity, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "Country", FieldLabel = "Country", FieldType = TDatasourceFieldTypeEnum.dftCountry, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.dftPopUpUri, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "Identifier", FieldLabel = "Identifier", FieldType = TDatasourceFieldTypeEnum.dftText, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "Type", FieldLabel = "Type", FieldType = TDatasourceFieldTypeEnum.dftText, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.PhoneNumber, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.Name, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.Organization, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.Email, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Address", FieldLabel = "Address", FieldType = TDatasourceFieldTypeEnum.Address, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "City", FieldLabel = "City", FieldType = TDatasourceFieldTypeEnum.City, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Country", FieldLabel = "Country", FieldType = TDatasourceFieldTypeEnum.Country, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.Uri, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Identifier", FieldLabel = "Identifier", FieldType = TDatasourceFieldTypeEnum.Custom, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Type", FieldLabel = "Type", FieldType = TDatasourceFieldTypeEnum.Custom, Disabled = false });
         }
 
         /// <summary>
@@ -356,7 +356,7 @@ namespace RUCS2017DatasourceBusinessCentral
         /// </summary>
         protected override void InitializeDatasource(string aJsonDatasourceSettings, bool aFullImport)
         {
-            FireLogEvent(TDatasourceLogLevelEnum.dlInfo, "BusinessCentral initialize");
+            FireLogEvent(TDatasourceLogLevelEnum.Info, "BusinessCentral initialize");
 
             base.InitializeDatasource(aJsonDatasourceSettings, aFullImport);
 
@@ -391,7 +391,7 @@ namespace RUCS2017DatasourceBusinessCentral
         /// false on a renewal failure stops the repeat, and the error is logged only at debug
         /// level.
         /// </summary>
-        protected virtual bool PerformHttpRequestBeforeRepeat(WebExceptionStatus aResponseStatus, HttpStatusCode? aResponseCode, string aResponseBody)
+        protected override bool PerformHttpRequestBeforeRepeat(WebExceptionStatus aResponseStatus, HttpStatusCode? aResponseCode, string aResponseBody)
         {
             try
             {
@@ -404,7 +404,7 @@ namespace RUCS2017DatasourceBusinessCentral
             }
             catch (Exception e)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlDebug, "PerformHttpRequestBeforeRepeat failed. Error: " + e.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "PerformHttpRequestBeforeRepeat failed. Error: " + e.Message);
                 return false;
             }
         }
@@ -417,7 +417,7 @@ namespace RUCS2017DatasourceBusinessCentral
         {
             try
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlDebug, "Reading BusinessCentral initialrefreshtoken");
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "Reading BusinessCentral initialrefreshtoken");
 
                 RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase);
 
@@ -433,7 +433,7 @@ namespace RUCS2017DatasourceBusinessCentral
             }
             catch (Exception e)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlDebug, "Unable to read BusinessCentral initialrefreshtoken. Error: " + e.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "Unable to read BusinessCentral initialrefreshtoken. Error: " + e.Message);
                 return null;
             }
         }
@@ -446,7 +446,7 @@ namespace RUCS2017DatasourceBusinessCentral
         {
             try
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlDebug, "Reading BusinessCentral refreshtoken");
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "Reading BusinessCentral refreshtoken");
 
                 RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase);
 
@@ -459,7 +459,7 @@ namespace RUCS2017DatasourceBusinessCentral
             }
             catch (Exception e)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlDebug, "Unable to read BusinessCentral refreshtoken. Error: " + e.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "Unable to read BusinessCentral refreshtoken. Error: " + e.Message);
                 return null;
             }
         }
@@ -472,7 +472,7 @@ namespace RUCS2017DatasourceBusinessCentral
         {
             try
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlDebug, "Writing BusinessCentral initialrefreshtoken");
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "Writing BusinessCentral initialrefreshtoken");
 
                 // A null token makes GetBytes throw, which is logged here rather than propagated.
                 byte[] aUnprotectedData = Encoding.Unicode.GetBytes(aRefreshToken);
@@ -484,7 +484,7 @@ namespace RUCS2017DatasourceBusinessCentral
             }
             catch (Exception e)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlError, "Unable to write BusinessCentral refreshtoken. Error: " + e.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.Error, "Unable to write BusinessCentral refreshtoken. Error: " + e.Message);
             }
         }
 
@@ -496,7 +496,7 @@ namespace RUCS2017DatasourceBusinessCentral
         {
             try
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlDebug, "Writing BusinessCentral refreshtoken");
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "Writing BusinessCentral refreshtoken");
 
                 byte[] aUnprotectedData = Encoding.Unicode.GetBytes(aRefreshToken);
                 byte[] aProtectedData = System.Security.Cryptography.ProtectedData.Protect(aUnprotectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
@@ -507,7 +507,7 @@ namespace RUCS2017DatasourceBusinessCentral
             }
             catch (Exception e)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dlError, "Unable to write BusinessCentral refreshtoken. Error: " + e.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.Error, "Unable to write BusinessCentral refreshtoken. Error: " + e.Message);
             }
         }
     }

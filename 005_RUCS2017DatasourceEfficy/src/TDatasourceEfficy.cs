@@ -164,9 +164,9 @@ namespace RUCS2017DatasourceEfficy
                 {
                     // Parse or field errors, for example a missing element in a row, end the whole
                     // read and mark the datasource as failed.
-                    FireLogEvent(TDatasourceLogLevelEnum.llError,
+                    FireLogEvent(TDatasourceLogLevelEnum.Error,
                         string.Format("Exception while getting records: {0}", e.Message));
-                    FireLogEvent(TDatasourceLogLevelEnum.llError, string.Format("Stacktrace: {0}", e.StackTrace));
+                    FireLogEvent(TDatasourceLogLevelEnum.Error, string.Format("Stacktrace: {0}", e.StackTrace));
                     Failed = true;
                     return false;
                 }
@@ -174,7 +174,7 @@ namespace RUCS2017DatasourceEfficy
             catch (Exception e)
             {
                 // Any exception that escapes the inner handler is also reported as a failure.
-                FireLogEvent(TDatasourceLogLevelEnum.llWarning, "Exception in AddDatasourceRowsContacts: e=" + e.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.Warning, "Exception in AddDatasourceRowsContacts: e=" + e.Message);
                 Failed = true;
                 return false;
             }
@@ -286,7 +286,7 @@ namespace RUCS2017DatasourceEfficy
             catch (Exception e)
             {
                 // A failing row is logged and skipped instead of ending the whole import.
-                FireLogEvent(TDatasourceLogLevelEnum.llWarning, e.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.Warning, e.Message);
                 return null;
             }
         }
@@ -364,7 +364,7 @@ namespace RUCS2017DatasourceEfficy
             catch (Exception e)
             {
                 // A failing row is logged and skipped; its numbers may already have been recorded.
-                FireLogEvent(TDatasourceLogLevelEnum.llWarning, e.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.Warning, e.Message);
                 return null;
             }
         }
@@ -376,24 +376,24 @@ namespace RUCS2017DatasourceEfficy
         {
             // Add the fields that should be available for the integration
             AddDatasourceField(new TDatasourceField()
-                {Identifier = "Identifier", FieldLabel = "Identifier", FieldType = TDatasourceFieldTypeEnum.ftString});
+                {Identifier = "Identifier", FieldLabel = "Identifier", FieldType = TDatasourceFieldTypeEnum.Custom});
             // Field order must match the record array indices 0 to 6 built in ContactRecordPerson
             // and ContactRecordCompany.
             AddDatasourceField(new TDatasourceField()
-                {Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.ftName});
+                {Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.Name});
             AddDatasourceField(new TDatasourceField()
-                {Identifier = "PhoneNumber1", FieldLabel = "PhoneNumber1", FieldType = TDatasourceFieldTypeEnum.ftPhone});
+                {Identifier = "PhoneNumber1", FieldLabel = "PhoneNumber1", FieldType = TDatasourceFieldTypeEnum.PhoneNumber});
             AddDatasourceField(new TDatasourceField()
-                {Identifier = "PhoneNumber2", FieldLabel = "PhoneNumber2", FieldType = TDatasourceFieldTypeEnum.ftPhone});
+                {Identifier = "PhoneNumber2", FieldLabel = "PhoneNumber2", FieldType = TDatasourceFieldTypeEnum.PhoneNumber});
             AddDatasourceField(new TDatasourceField()
-                {Identifier = "PhoneNumber3", FieldLabel = "PhoneNumber3", FieldType = TDatasourceFieldTypeEnum.ftPhone});
+                {Identifier = "PhoneNumber3", FieldLabel = "PhoneNumber3", FieldType = TDatasourceFieldTypeEnum.PhoneNumber});
             AddDatasourceField(new TDatasourceField()
             {
                 Identifier = "PopUpUri", FieldLabel = "PopUpUri",
-                FieldType = TDatasourceFieldTypeEnum.ftUriPopupContactId
+                FieldType = TDatasourceFieldTypeEnum.Uri
             });
             AddDatasourceField(new TDatasourceField()
-                {Identifier = "Type", FieldLabel = "Type", FieldType = TDatasourceFieldTypeEnum.ftString});
+                {Identifier = "Type", FieldLabel = "Type", FieldType = TDatasourceFieldTypeEnum.Custom});
         }
 
         /// <summary>

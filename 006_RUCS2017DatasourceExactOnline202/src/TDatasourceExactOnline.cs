@@ -80,7 +80,7 @@ namespace RUCS2017DatasourceExactOnline2022
                     while ((aList.Count < aRequestSize) && !mAccountsDone)
                     {
                         AddDatasourceRowsAccounts(aList);
-                        FireProgressInfoEvent(TDatasourceStatusEnum.Performing, mAccountsFound + mContactsFound, aTotal);
+                        FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, mAccountsFound + mContactsFound, aTotal);
                     }
                 }
                 catch (Exception e)
@@ -98,7 +98,7 @@ namespace RUCS2017DatasourceExactOnline2022
                     while ((aList.Count < aRequestSize) && !mContactsDone)
                     {
                         AddDatasourceRowsContacts(aList);
-                        FireProgressInfoEvent(TDatasourceStatusEnum.Performing, mAccountsFound + mContactsFound, aTotal);
+                        FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, mAccountsFound + mContactsFound, aTotal);
                     }
                 }
                 catch (Exception e)
@@ -344,7 +344,7 @@ namespace RUCS2017DatasourceExactOnline2022
                 {
                     Identifier = "Phone",
                     FieldLabel = "Phone",
-                    FieldType = TDatasourceFieldTypeEnum.String,
+                    FieldType = TDatasourceFieldTypeEnum.PhoneNumber,
                     Disabled = false
                 });
 
@@ -353,7 +353,7 @@ namespace RUCS2017DatasourceExactOnline2022
                 {
                     Identifier = "Name",
                     FieldLabel = "Name",
-                    FieldType = TDatasourceFieldTypeEnum.FullName,
+                    FieldType = TDatasourceFieldTypeEnum.Name,
                     Disabled = false
                 });
 
@@ -371,7 +371,7 @@ namespace RUCS2017DatasourceExactOnline2022
                 {
                     Identifier = "Email",
                     FieldLabel = "Email",
-                    FieldType = TDatasourceFieldTypeEnum.EmailAddress,
+                    FieldType = TDatasourceFieldTypeEnum.Email,
                     Disabled = false
                 });
 
@@ -380,7 +380,7 @@ namespace RUCS2017DatasourceExactOnline2022
                 {
                     Identifier = "Address",
                     FieldLabel = "Address",
-                    FieldType = TDatasourceFieldTypeEnum.MailAddress,
+                    FieldType = TDatasourceFieldTypeEnum.Address,
                     Disabled = false
                 });
 
@@ -407,7 +407,7 @@ namespace RUCS2017DatasourceExactOnline2022
                 {
                     Identifier = "PopUpUri",
                     FieldLabel = "PopUpUri",
-                    FieldType = TDatasourceFieldTypeEnum.InternetAddress,
+                    FieldType = TDatasourceFieldTypeEnum.Uri,
                     Disabled = false
                 });
 
@@ -708,7 +708,7 @@ namespace RUCS2017DatasourceExactOnline2022
         // Global registry functions
         protected void RegistryReadTokens(ref string aAccessToken, ref DateTime aAccessTokenExpires, ref string aRefreshToken, ref string aInitialRefreshToken)
         {
-            FireLogEvent(TDatasourceLogLevelEnum.RequestResponseText, "Reading registry tokens");
+            FireLogEvent(TDatasourceLogLevelEnum.Trace, "Reading registry tokens");
 
             try
             {
@@ -745,7 +745,7 @@ namespace RUCS2017DatasourceExactOnline2022
 
         protected void RegistryWriteTokens(string aAccessToken, DateTime aAccessTokenExpires, string aRefreshToken, string aInitialRefreshToken = null)
         {
-            FireLogEvent(TDatasourceLogLevelEnum.RequestResponseText, "Writing registry tokens");
+            FireLogEvent(TDatasourceLogLevelEnum.Trace, "Writing registry tokens");
 
             try
             {

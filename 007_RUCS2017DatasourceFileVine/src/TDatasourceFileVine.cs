@@ -52,7 +52,7 @@ namespace RUCS2017DatasourceFileVine
 				while (aList.Count < aRequestSize && !mContactsDone)
 				{
 					this.AddDatasourceRowsContacts(aList);
-					FireProgressInfoEvent(TDatasourceStatusEnum.ContactInfo, mContactsIndex, aTotal);
+					FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, mContactsIndex, aTotal);
 				}
 			}
 			catch (Exception ex)
@@ -228,7 +228,7 @@ namespace RUCS2017DatasourceFileVine
 			{
 				Identifier = "Phone",
 				FieldLabel = "Phone",
-				FieldType = TDatasourceFieldTypeEnum.Text,
+				FieldType = TDatasourceFieldTypeEnum.PhoneNumber,
 				Disabled = false,
 			});
 
@@ -260,7 +260,7 @@ namespace RUCS2017DatasourceFileVine
 			{
 				Identifier = "Address",
 				FieldLabel = "Address",
-				FieldType = TDatasourceFieldTypeEnum.Street,
+				FieldType = TDatasourceFieldTypeEnum.Address,
 				Disabled = false,
 			});
 
@@ -284,7 +284,7 @@ namespace RUCS2017DatasourceFileVine
 			{
 				Identifier = "PopUpUri",
 				FieldLabel = "PopUpUri",
-				FieldType = TDatasourceFieldTypeEnum.PopUpUri,
+				FieldType = TDatasourceFieldTypeEnum.Uri,
 				Disabled = false,
 			});
 
@@ -292,7 +292,7 @@ namespace RUCS2017DatasourceFileVine
 			{
 				Identifier = "Identifier",
 				FieldLabel = "Identifier",
-				FieldType = TDatasourceFieldTypeEnum.Text,
+				FieldType = TDatasourceFieldTypeEnum.Custom,
 				Disabled = false,
 			});
 
@@ -300,7 +300,7 @@ namespace RUCS2017DatasourceFileVine
 			{
 				Identifier = "Type",
 				FieldLabel = "Type",
-				FieldType = TDatasourceFieldTypeEnum.Text,
+				FieldType = TDatasourceFieldTypeEnum.Custom,
 				Disabled = false,
 			});
 		}

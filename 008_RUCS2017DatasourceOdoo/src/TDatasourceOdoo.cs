@@ -132,7 +132,7 @@ namespace RUCS2017DatasourceOdoo
                         // produced a row, so some multiples of 100 report nothing.
                         if (i % 100 == 0)
                         {
-                            FireProgressInfoEvent(TDatasourceStatusEnum.Progress, i, Databases2.Length);
+                            FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, i, Databases2.Length);
                         }
                     }
                 }
@@ -171,7 +171,7 @@ namespace RUCS2017DatasourceOdoo
             {
                 Identifier = "Identifier",
                 FieldLabel = "Identifier",
-                FieldType = TDatasourceFieldTypeEnum.Field,
+                FieldType = TDatasourceFieldTypeEnum.Custom,
                 Disabled = false
             });
 
@@ -202,7 +202,7 @@ namespace RUCS2017DatasourceOdoo
             {
                 Identifier = "PopUpUri",
                 FieldLabel = "PopUpUri",
-                FieldType = TDatasourceFieldTypeEnum.PopUpUri,
+                FieldType = TDatasourceFieldTypeEnum.Uri,
                 Disabled = false
             });
 
@@ -295,7 +295,7 @@ namespace RUCS2017DatasourceOdoo
                 Authentication Models1 = new Authentication();
                 Models1.Url = mSettings.url + "/xmlrpc/2/common";
                 object LoginId = Models1.GetID(mSettings.database, mSettings.user, mSettings.password, Params);
-                FireLogEvent(TDatasourceLogLevelEnum.Information, "Login result: " + LoginId.ToString());
+                FireLogEvent(TDatasourceLogLevelEnum.Info, "Login result: " + LoginId.ToString());
                 // Whatever the server returns is stored as text and later sent as the uid
                 // argument.
                 mLoginId = LoginId.ToString();

@@ -200,13 +200,13 @@ namespace RUCS2017DatasourceQuickbooks
         {
           AddDatasourceRowsCustomers(aList);
           // Report progress
-          FireProgressInfoEvent(TDatasourceStatusEnum.dssAlreadyLoaded, mCustomerFound, aTotal);
+          FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, mCustomerFound, aTotal);
         }
       }
       catch (Exception e)
       {
         string lMessage = "Error querying customer: " + e.Message + ". " + (e.InnerException != null ? e.InnerException.Message : "");
-        FireLogEvent(TDatasourceLogLevelEnum.dsllTrace, lMessage);
+        FireLogEvent(TDatasourceLogLevelEnum.Trace, lMessage);
         // The message is rethrown in a new exception. The original stack trace and exception type
         // are not kept, only the text.
         throw new Exception(lMessage);
@@ -220,13 +220,13 @@ namespace RUCS2017DatasourceQuickbooks
         {
           AddDatasourceRowsEmployee(aList);
           // Report progress
-          FireProgressInfoEvent(TDatasourceStatusEnum.dssAlreadyLoaded, mEmployeeFound, aTotal);
+          FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, mEmployeeFound, aTotal);
         }
       }
       catch (Exception e)
       {
         string lMessage = "Error querying employee: " + e.Message + ". " + (e.InnerException != null ? e.InnerException.Message : "");
-        FireLogEvent(TDatasourceLogLevelEnum.dsllTrace, lMessage);
+        FireLogEvent(TDatasourceLogLevelEnum.Trace, lMessage);
         throw new Exception(lMessage);
       }
 
@@ -336,7 +336,7 @@ namespace RUCS2017DatasourceQuickbooks
             {
               // A bad record is logged and skipped so the rest of the page still loads. The index
               // logged is the page start, not the position of that record.
-              FireLogEvent(TDatasourceLogLevelEnum.dsllTrace, "Error reading company from index " + mCustomerStart + ". " + e.Message);
+              FireLogEvent(TDatasourceLogLevelEnum.Trace, "Error reading company from index " + mCustomerStart + ". " + e.Message);
             }
           }
         }
@@ -425,7 +425,7 @@ namespace RUCS2017DatasourceQuickbooks
             catch (Exception e)
             {
               // A failure here drops only this employee; paging goes on.
-              FireLogEvent(TDatasourceLogLevelEnum.dsllTrace, "Error reading employee on index " + mEmployeeStart + ". " + e.Message);
+              FireLogEvent(TDatasourceLogLevelEnum.Trace, "Error reading employee on index " + mEmployeeStart + ". " + e.Message);
             }
           }
         }
@@ -450,14 +450,14 @@ namespace RUCS2017DatasourceQuickbooks
     {
       // The field order must match the column order of the row arrays built in
       // AddDatasourceRowsCustomers and AddDatasourceRowsEmployee.
-      base.AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.dsftString, Disabled = false });
-      base.AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.dsftName, Disabled = false }); // Field type 'dsftName' for Display name
-      base.AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.dsftOrganization, Disabled = false });
-      base.AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.dsftEmail, Disabled = false });
-      base.AddDatasourceField(new TDatasourceField() { Identifier = "Address", FieldLabel = "Address", FieldType = TDatasourceFieldTypeEnum.dsftAddress, Disabled = false });
-      base.AddDatasourceField(new TDatasourceField() { Identifier = "City", FieldLabel = "City", FieldType = TDatasourceFieldTypeEnum.dsftPlace, Disabled = false });
-      base.AddDatasourceField(new TDatasourceField() { Identifier = "Country", FieldLabel = "Country", FieldType = TDatasourceFieldTypeEnum.dsftCountry, Disabled = false });
-      base.AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.dsftPopupUri, Disabled = false });
+      base.AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.PhoneNumber, Disabled = false });
+      base.AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.Name, Disabled = false }); // Field type 'dsftName' for Display name
+      base.AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.Organization, Disabled = false });
+      base.AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.Email, Disabled = false });
+      base.AddDatasourceField(new TDatasourceField() { Identifier = "Address", FieldLabel = "Address", FieldType = TDatasourceFieldTypeEnum.Address, Disabled = false });
+      base.AddDatasourceField(new TDatasourceField() { Identifier = "City", FieldLabel = "City", FieldType = TDatasourceFieldTypeEnum.City, Disabled = false });
+      base.AddDatasourceField(new TDatasourceField() { Identifier = "Country", FieldLabel = "Country", FieldType = TDatasourceFieldTypeEnum.Country, Disabled = false });
+      base.AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.Uri, Disabled = false });
     }
 
     /// <summary>

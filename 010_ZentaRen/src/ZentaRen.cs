@@ -47,14 +47,14 @@ namespace ZentaRen
       if (newticks >= ticks + 1000)
       {
         ticks = newticks;
-        FireProgressInfoEvent(TDatasourceStatusEnum.dssUpdated, mOrganizations.Count, aTotal);
+        FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, mOrganizations.Count, aTotal);
       }
      }
-     FireLogEvent(TDatasourceLogLevelEnum.dlInfo, "Zendesk organizations query finished with " + mOrganizations.Count + " items");
+     FireLogEvent(TDatasourceLogLevelEnum.Info, "Zendesk organizations query finished with " + mOrganizations.Count + " items");
     }
     catch (Exception Ex)
     {
-     FireLogEvent(TDatasourceLogLevelEnum.dlError, "Error querying organizations. Url=" + mNextOrganizationsUrl + ", Error=" + Ex.Message);
+     FireLogEvent(TDatasourceLogLevelEnum.Error, "Error querying organizations. Url=" + mNextOrganizationsUrl + ", Error=" + Ex.Message);
      Failed = true;
      throw;
     }
@@ -73,17 +73,17 @@ namespace ZentaRen
      if (newticks >= ticks + 1000)
      {
        ticks = newticks;
-       FireProgressInfoEvent(TDatasourceStatusEnum.dssUpdated, mOrganizations.Count + mUserCount, aTotal);
+       FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, mOrganizations.Count + mUserCount, aTotal);
      }
      if (string.IsNullOrEmpty(mNextUsersUrl))
      {
-     FireLogEvent(TDatasourceLogLevelEnum.dlInfo, "Zendesk users query finished with " + mUserCount + " items");
+     FireLogEvent(TDatasourceLogLevelEnum.Info, "Zendesk users query finished with " + mUserCount + " items");
      }
     }
    }
    catch (Exception Ex)
    {
-    FireLogEvent(TDatasourceLogLevelEnum.dlError, "Error querying persons: " + Ex.Message);
+    FireLogEvent(TDatasourceLogLevelEnum.Error, "Error querying persons: " + Ex.Message);
     Failed = true;
     throw;
    }
@@ -165,56 +165,56 @@ namespace ZentaRen
    {
     Identifier = "Identifier",
     FieldLabel = "Identifier",
-    FieldType = TDatasourceFieldTypeEnum.dstString,
+    FieldType = TDatasourceFieldTypeEnum.Custom,
     Disabled = false
    });
    AddDatasourceField(new TDatasourceField()
    {
     Identifier = "PhoneNumber",
     FieldLabel = "PhoneNumber",
-    FieldType = TDatasourceFieldTypeEnum.dstPhoneNumber,
+    FieldType = TDatasourceFieldTypeEnum.PhoneNumber,
     Disabled = false
    });
    AddDatasourceField(new TDatasourceField()
    {
     Identifier = "DisplayName",
     FieldLabel = "DisplayName",
-    FieldType = TDatasourceFieldTypeEnum.dstText,
+    FieldType = TDatasourceFieldTypeEnum.Name,
     Disabled = false
    });
    AddDatasourceField(new TDatasourceField()
    {
     Identifier = "Organization",
     FieldLabel = "Organization",
-    FieldType = TDatasourceFieldTypeEnum.dstOrganization,
+    FieldType = TDatasourceFieldTypeEnum.Organization,
     Disabled = false
    });
    AddDatasourceField(new TDatasourceField()
    {
     Identifier = "Email",
     FieldLabel = "Email",
-    FieldType = TDatasourceFieldTypeEnum.dstEmail,
+    FieldType = TDatasourceFieldTypeEnum.Email,
     Disabled = false
    });
    AddDatasourceField(new TDatasourceField()
    {
     Identifier = "PopUpUri",
     FieldLabel = "PopUpUri",
-    FieldType = TDatasourceFieldTypeEnum.dstUri,
+    FieldType = TDatasourceFieldTypeEnum.Uri,
     Disabled = false
    });
    AddDatasourceField(new TDatasourceField()
    {
     Identifier = "PhoneLabel",
     FieldLabel = "PhoneLabel",
-    FieldType = TDatasourceFieldTypeEnum.dstString,
+    FieldType = TDatasourceFieldTypeEnum.Custom,
     Disabled = false
    });
    AddDatasourceField(new TDatasourceField()
    {
     Identifier = "Type",
     FieldLabel = "Type",
-    FieldType = TDatasourceFieldTypeEnum.dstString,
+    FieldType = TDatasourceFieldTypeEnum.Custom,
     Disabled = false
    });
   }
@@ -350,7 +350,7 @@ namespace ZentaRen
 
       // ZENDESK rate limit are too strict. Request is often retried on errors.
       case (HttpStatusCode)429:
-       FireLogEvent(TDatasourceLogLevelEnum.dlInfo, "Zendesk url " + aUrl + " returned 429-TooManyRequests. Waiting 30 seconds.");
+       FireLogEvent(TDatasourceLogLevelEnum.Info, "Zendesk url " + aUrl + " returned 429-TooManyRequests. Waiting 30 seconds.");
        Thread.Sleep(30000);
        // Retries recursively with a higher count; together with the check at the top this allows
        // up to eleven waits of 30 seconds before giving up.

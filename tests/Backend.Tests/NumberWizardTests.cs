@@ -1,0 +1,34 @@
+using BravaLor.GeneralLib;
+using Xunit;
+
+namespace Backend.Tests
+{
+    public class NumberWizardTests
+    {
+        [Fact]
+        public void NumbersOfTwoCountriesAreFormatted()
+        {
+            NumberWizard _Amsterdam = new NumberWizard("+31", "020");
+            Assert.Equal("+31205550101", _Amsterdam.InternationalFormat("020-555 0101"));
+            Assert.Equal("+31205550101", _Amsterdam.InternationalFormat("555 0101"));
+            Assert.Equal("+3235550104", _Amsterdam.InternationalFormat("0032 3 555 01 04"));
+            Assert.Equal("0205550101", _Amsterdam.NationalFormat("+31 20 555 0101"));
+            Assert.Equal("+3235550104", _Amsterdam.NationalFormat("+32 3 555 01 04"));
+            Assert.Equal("0205550101", _Amsterdam.DialableNumber("+31205550101", 0, out _, out _));
+            Assert.Equal("+31205550101", _Amsterdam.DialableNumber("0205550101", DialingNumberOptions.AllowPlusSign | DialingNumberOptions.ForceInternationalFormat, out _, out _));
+
+            NumberWizard _Antwerp = new NumberWizard("32", "3");
+            Assert.Equal("+3235550104", _Antwerp.InternationalFormat("03 555 01 04"));
+            Assert.Equal("035550104", _Antwerp.NationalFormat("+3235550104"));
+            Assert.Equal("0031205550101", _Antwerp.DialableNumber("+31 20 555 0101", 0, out _, out _));
+        }
+
+        [Fact]
+        public void TheCountryCodeIsTakenFromTheNumber()
+        {
+            Assert.Equal("31", NumberWizard.GetCountryCodeFromNumber("+31205550101"));
+            Assert.Equal("32", NumberWizard.GetCountryCodeFromNumber("+3235550104"));
+            Assert.Equal("1", NumberWizard.GetCountryCodeFromNumber("+14155551000"));
+        }
+    }
+}
