@@ -842,7 +842,9 @@ namespace RUCS2017DatasourceExactOnline2022
                         if (initialRefreshToken != mSettings.RefreshToken)
                         {
                             var dt = DateTime.ParseExact(mSettings.AccessTokenExpires, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                            return UpdateAccessTokenCheckExpired(mSettings.AccessToken, dt, mSettings.RefreshToken, ref aError);
+                            bool updated = UpdateAccessTokenCheckExpired(mSettings.AccessToken, dt, mSettings.RefreshToken, ref aError);
+                            if (updated) RegistryWriteTokens(mAccessToken, mAccessTokenExpires, mRefreshToken, mSettings.RefreshToken);
+                            return updated;
                         }
                         else
                         {
@@ -854,11 +856,11 @@ namespace RUCS2017DatasourceExactOnline2022
                     {
                         // Store in registry
                         var dt = DateTime.ParseExact(mSettings.AccessTokenExpires, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                        // The refresh obtained here is written to the registry by
-                        // UpdateAccessTokenCheckExpired. The initial refresh token is never passed
-                        // to RegistryWriteTokens, so that value is only read by this code and
-                        // never written by it.
-                        return UpdateAccessTokenCheckExpired(mSettings.AccessToken, dt, mSettings.RefreshToken, ref aError);
+                        // The tokens are stored with the settings' refresh token as the initial
+                        // one, so the next run finds them and takes the "Normal" branch.
+                        bool updated = UpdateAccessTokenCheckExpired(mSettings.AccessToken, dt, mSettings.RefreshToken, ref aError);
+                        if (updated) RegistryWriteTokens(mAccessToken, mAccessTokenExpires, mRefreshToken, mSettings.RefreshToken);
+                        return updated;
                     }
                 }
             }

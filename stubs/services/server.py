@@ -250,8 +250,10 @@ def efficy(req):
         db.execute('CREATE TABLE %s (%s)' % (table, ', '.join(columns)))
         db.executemany('INSERT INTO %s VALUES (%s)' % (table, ', '.join('?' * len(columns))),
                        [[row.get(c) for c in columns] for row in rows])
+    # sqlite reads a bare ISNULL as its postfix operator; quoted, it calls the registered function.
+    sql = re.sub(r'\bISNULL\s*\(', '"ISNULL"(', next(e for e in envelope.iter() if e.tag == 'sql').text, flags=re.I)
     try:
-        cursor = db.execute(next(e for e in envelope.iter() if e.tag == 'sql').text)
+        cursor = db.execute(sql)
     except sqlite3.Error as e:
         return soap_fault('SQL failed: %s' % e)
     names = [d[0] for d in cursor.description]
@@ -263,7 +265,7 @@ def efficy(req):
 
 
 def soap_fault(message):
-    return reply(500, '<SOAP-ENV:Envelope xmlns:SOAP-ENV="http://schemas.xmlsoap.org/soap/envelope"><SOAP-ENV:Body>'
+    return reply(200, '<SOAP-ENV:Envelope xmlns:SOAP-ENV="http://schemas.xmlsoap.org/soap/envelope"><SOAP-ENV:Body>'
                       '<SOAP-ENV:Fault><faultcode>SOAP-ENV:Server</faultcode><faultstring>%s</faultstring></SOAP-ENV:Fault>'
                       '</SOAP-ENV:Body></SOAP-ENV:Envelope>' % escape(message), 'application/xml')
 
@@ -466,6 +468,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
                 result = reply(404, {'error': 'No stand-in for %s %s on %s' % (req.method, req.path, req.host)})
         except Exception as e:  # a broken stand-in answers 500 with its reason
             result = reply(500, {'error': '%s: %s' % (type(e).__name__, e)})
+            self.log_message('%s', result[2].decode())
         status, content_type, payload, headers = result
         self.send_response(status)
         self.send_header('Content-Type', content_type)
