@@ -93,6 +93,23 @@ namespace Backend.Tests
     }
 
     /// <summary>
+    /// Reads a token that a plug-in keeps in the registry (DPAPI at machine scope, UTF-16).
+    /// </summary>
+    internal static class StoredToken
+    {
+        public static string Read(string aKey, string aValueName, byte[] aEntropy)
+        {
+            object _Value = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BravaLor\Datasources\" + aKey)?.GetValue(aValueName);
+            if (_Value == null)
+            {
+                return null;
+            }
+            byte[] _Data = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(_Value.ToString()), aEntropy, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+            return System.Text.Encoding.Unicode.GetString(_Data);
+        }
+    }
+
+    /// <summary>
     /// The stand-in services' data in $STUB_DATA, which they read on every request.
     /// </summary>
     internal static class StubData
