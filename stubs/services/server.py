@@ -378,10 +378,11 @@ def intuit_token(req):
         client = None
         if req.headers.get('Authorization', '').startswith('Basic '):
             client = base64.b64decode(req.headers['Authorization'][6:]).decode().split(':', 1)
-        issued, error = refresh_grant(INTUIT, load('quickbooks'), req.form(), 'qb', client)
+        data = load('quickbooks')
+        issued, error = refresh_grant(INTUIT, data, req.form(), 'qb', client)
         if error:
             return error
-        return reply(200, {'token_type': 'bearer', 'expires_in': 3600, 'x_refresh_token_expires_in': 8726400,
+        return reply(200, {'token_type': 'bearer', 'expires_in': data.get('expires_in', 3600), 'x_refresh_token_expires_in': 8726400,
                            'access_token': issued[0], 'refresh_token': issued[1]})
     return None
 

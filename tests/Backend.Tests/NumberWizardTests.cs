@@ -1,4 +1,5 @@
 using BravaLor.GeneralLib;
+using System;
 using Xunit;
 
 namespace Backend.Tests
@@ -29,6 +30,23 @@ namespace Backend.Tests
             Assert.Equal("31", NumberWizard.GetCountryCodeFromNumber("+31205550101"));
             Assert.Equal("32", NumberWizard.GetCountryCodeFromNumber("+3235550104"));
             Assert.Equal("1", NumberWizard.GetCountryCodeFromNumber("+14155551000"));
+        }
+
+        [Fact]
+        public void TheUsersHomeLocationGivesTheCountryCode()
+        {
+            try
+            {
+                foreach (var _Case in new[] { new[] { "176", "31" }, new[] { "94", "49" }, new[] { "244", "1" }, new[] { null, "31" } })
+                {
+                    Environment.SetEnvironmentVariable("USER_GEOID", _Case[0]);
+                    Assert.Equal(_Case[1], NumberWizardSupport.GetUserCountryCode());
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("USER_GEOID", null);
+            }
         }
     }
 }
