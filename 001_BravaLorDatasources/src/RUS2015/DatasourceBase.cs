@@ -27,6 +27,7 @@ namespace BravaLor.Datasources.RUS2015
         private DatasourceStatus _status = DatasourceStatus.Idle; // previous known Status
 
         private List<object> _newRecords;
+        private int _handedOnCount;
         private List<HashRecord> _newHashRecords;
 
         private string _hashfilePath;
@@ -715,6 +716,7 @@ namespace BravaLor.Datasources.RUS2015
         /// <param name="Data">The new data</param>
         private void fireNewData(IEnumerable<object> Data)
         {
+            _handedOnCount += Data.Count();
             if (OnNextData != null)
             {
                 OnNextData(this, new DatasourceNextDataEventArgs()
@@ -970,6 +972,7 @@ namespace BravaLor.Datasources.RUS2015
                 fireLog(DatasourceLogLevel.Trace, "DatasourceFields=\"" + JsonConvert.SerializeObject(_datasourceFields) + "\"");
                 
                 _newRecords = new List<object>();
+                _handedOnCount = 0;
 
                 // time: initialize
                 Stopwatch swInitialize = Stopwatch.StartNew();
@@ -1031,8 +1034,7 @@ namespace BravaLor.Datasources.RUS2015
                     }
                     else
                     {
-                        // The completed event always reports a count of 0 here.
-                        fireCompleted(0);
+                        fireCompleted(_handedOnCount);
                     }
                 }
                 else
