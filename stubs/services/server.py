@@ -265,6 +265,7 @@ def efficy(req):
 
 
 def soap_fault(message):
+    # Answered with 200: the plug-in reads the faultstring from the response body.
     return reply(200, '<SOAP-ENV:Envelope xmlns:SOAP-ENV="http://schemas.xmlsoap.org/soap/envelope"><SOAP-ENV:Body>'
                       '<SOAP-ENV:Fault><faultcode>SOAP-ENV:Server</faultcode><faultstring>%s</faultstring></SOAP-ENV:Fault>'
                       '</SOAP-ENV:Body></SOAP-ENV:Envelope>' % escape(message), 'application/xml')

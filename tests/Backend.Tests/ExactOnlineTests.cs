@@ -37,6 +37,10 @@ namespace Backend.Tests
                 "https://start.exactonline.nl/docs/CrmAccountCard.aspx?Id=a0000000-0000-4000-8000-000000000013&_Division_=1" }, _Result.DatasourceRows[1]);
             Assert.Equal(new[] { "Hoofdweg 1a", "Postbus 12" }, _Result.DatasourceRows.Skip(3).Take(2).Select(r => r[4]));
             Assert.EndsWith("&_Division_=2", _Result.DatasourceRows[6][7]);
+
+            // An access token that stays valid for more than 10 s is used as is.
+            object _Valid = new { ServerUrl = "https://start.exactonline.nl", AccessToken = "exact-access-token-1", AccessTokenExpires = DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"), RefreshToken = "unknown", Divisions = "2" };
+            Assert.Equal(2, Scheduler.Preview(new TDatasourceExactOnline(), _Valid).DatasourceRows.Count);
         }
 
         [Fact]
