@@ -1,7 +1,6 @@
 using BravaLor.Datasources.DelphiComDll;
 using BravaLor.Datasources.RUS2015;
 using BravaLor.Datasources.RUS2015.Support;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

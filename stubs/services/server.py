@@ -14,6 +14,7 @@ import base64
 import hashlib
 import http.server
 import json
+import operator
 import os
 import re
 import secrets
@@ -180,7 +181,7 @@ def microsoft_login(req):
         issued, error = refresh_grant(MICROSOFT, load('businesscentral'), req.form(), 'bc')
         if error:
             return error
-        return reply(200, {'token_type': 'Bearer', 'expires_in': 3600, 'access_token': issued[0], 'refresh_token': issued[1]})
+        return reply(200, {'access_token': issued[0], 'refresh_token': issued[1]})
     return None
 
 
@@ -211,7 +212,7 @@ def exact_online(req):
         issued, error = refresh_grant(EXACT, data, req.form(), 'exact')
         if error:
             return error
-        return reply(200, {'access_token': issued[0], 'token_type': 'bearer', 'expires_in': '600', 'refresh_token': issued[1]})
+        return reply(200, {'access_token': issued[0], 'expires_in': '600', 'refresh_token': issued[1]})
     if not EXACT.valid_access(data, req.headers.get('Authorization')):
         return reply(401, 'Unauthorized', 'text/plain')
     if req.method == 'GET' and req.path == '/api/v1/current/Me':
@@ -285,7 +286,7 @@ def filevine(req):
                 access, refresh = secrets.token_hex(16), secrets.token_hex(16)
                 with LOCK:
                     FILEVINE_SESSIONS[(access, refresh)] = key['orgId']
-                return reply(200, {'accessToken': access, 'refreshToken': refresh, 'orgId': key['orgId'], 'userId': 1})
+                return reply(200, {'accessToken': access, 'refreshToken': refresh, 'orgId': key['orgId']})
         return reply(401, {'message': 'Invalid API key or hash'})
     if req.method == 'GET' and req.path == '/core/contacts':
         access = req.headers.get('Authorization', '')[len('Bearer '):]
@@ -312,21 +313,15 @@ def odoo_authenticate(db, login, password, context=None):
     return False
 
 
+ODOO_OPERATORS = {'=': operator.eq, '!=': operator.ne, '>': operator.gt, '>=': operator.ge, '<': operator.lt, '<=': operator.le}
+
+
 def odoo_matches(record, condition):
-    field, operator, value = condition
+    field, comparison, value = condition
     actual = record.get(field)
     if isinstance(actual, int) and isinstance(value, str) and value.lstrip('-').isdigit():
         value = int(value)
-    if operator in ('ilike', 'like'):
-        return actual is not None and str(value).lower() in str(actual).lower()
-    if operator == 'in':
-        return actual in value
-    if operator == 'not in':
-        return actual not in value
-    if operator in ('=', '!=') or actual is not None:
-        return {'=': actual == value, '!=': actual != value, '>': actual > value, '>=': actual >= value,
-                '<': actual < value, '<=': actual <= value}[operator]
-    return False
+    return (comparison in ('=', '!=') or actual is not None) and ODOO_OPERATORS[comparison](actual, value)
 
 
 def odoo_execute_kw(db, uid, password, model, method, args, kwargs=None):
@@ -383,7 +378,7 @@ def intuit_token(req):
         issued, error = refresh_grant(INTUIT, data, req.form(), 'qb', client)
         if error:
             return error
-        return reply(200, {'token_type': 'bearer', 'expires_in': data.get('expires_in', 3600), 'x_refresh_token_expires_in': 8726400,
+        return reply(200, {'token_type': 'bearer', 'expires_in': data.get('expires_in', 3600),
                            'access_token': issued[0], 'refresh_token': issued[1]})
     return None
 
@@ -401,7 +396,7 @@ def quickbooks(req):
         return reply(400, {'Fault': {'Error': [{'Message': 'Unknown company or query'}], 'type': 'ValidationFault'}})
     entity, start, count = query.group(1), int(query.group(2)), int(query.group(3))
     items = company[entity][start - 1:start - 1 + count]
-    return reply(200, {'QueryResponse': {entity: items, 'startPosition': start, 'maxResults': len(items)} if items else {}})
+    return reply(200, {'QueryResponse': {entity: items} if items else {}})
 
 
 # ---------------------------------------------------------------- Zendesk (<account>.zendesk.com)
@@ -416,7 +411,7 @@ def zendesk(req):
         return None
     items, page, size = data[match.group(1)], int(req.arg('page', '1')), int(req.arg('per_page', '100'))
     more = page * size < len(items)
-    return reply(200, {match.group(1): items[(page - 1) * size:page * size], 'count': len(items),
+    return reply(200, {match.group(1): items[(page - 1) * size:page * size],
                        'next_page': req.url('%s?per_page=%d&page=%d' % (req.path, size, page + 1)) if more else None})
 
 
@@ -480,7 +475,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(payload)
 
-    do_GET = do_POST = do_PUT = do_DELETE = serve
+    do_GET = do_POST = serve
 
 
 def main():

@@ -1,6 +1,5 @@
 using BravaLor.GeneralLib;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
