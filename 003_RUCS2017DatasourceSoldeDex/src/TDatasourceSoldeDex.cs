@@ -95,7 +95,7 @@ namespace RUCS2017DatasourceSoldeDex
                         {
                             // A response that parses but reports success false is turned into an
                             // exception carrying the service's error message.
-                            throw new Exception(json_data.errors.message);
+                            throw new Exception((string)json_data.errors.message);
                         }
                     }
                 }

@@ -168,6 +168,8 @@ def soldedex(req):
         account = next((a for a in data['accounts'] if a['login'] == login), None)
         if account is None:
             return reply(401, {'success': False, 'errors': {'message': 'Unauthenticated'}})
+        if 'error' in account:
+            return reply(200, {'success': False, 'errors': {'message': account['error']}})
         return reply(200, {'success': True, 'data': account['parents']})
     return None
 

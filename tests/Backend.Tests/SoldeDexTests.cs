@@ -63,6 +63,17 @@ namespace Backend.Tests
             Assert.Null(_Run.Completed);
             Assert.Empty(_Run.Added);
             Assert.False(File.Exists(TDeltaManager.IntegrationHashFilePath(_Guid)));
+
+            object _Closed = new { UserName = "closed@school.example", Password = "Welcome-2024" };
+            _Error = Assert.ThrowsAny<Exception>(() => Scheduler.Preview(new TDatasourceSoldeDex(), _Closed));
+            Assert.Equal("Error querying Parents: This school's subscription has ended", _Error.Message);
+
+            _Guid = Scheduler.NewGuid();
+            _Run = Scheduler.Export(new TDatasourceSoldeDex(), _Closed, _Guid, true);
+            Assert.Equal("Error querying Parents: This school's subscription has ended", _Run.Failed);
+            Assert.Null(_Run.Completed);
+            Assert.Empty(_Run.Added);
+            Assert.False(File.Exists(TDeltaManager.IntegrationHashFilePath(_Guid)));
         }
 
         [Fact]
