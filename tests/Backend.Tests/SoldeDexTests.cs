@@ -51,29 +51,25 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void AFailedSignInThrowsOnPreviewAndFailsTheImportWithoutCommit()
+        public void AFailedSignInOrParentsAnswerThrowsOnPreviewAndFailsTheImportWithoutCommit()
         {
-            object _Wrong = new { UserName = "office@school.example", Password = "wrong" };
-            Exception _Error = Assert.ThrowsAny<Exception>(() => Scheduler.Preview(new TDatasourceSoldeDex(), _Wrong));
-            Assert.Equal("Failed to sign in. Invalid login or password", _Error.Message);
+            var _Cases = new[]
+            {
+                (Settings: (object)new { UserName = "office@school.example", Password = "wrong" }, Message: "Failed to sign in. Invalid login or password"),
+                (Settings: (object)new { UserName = "closed@school.example", Password = "Welcome-2024" }, Message: "Error querying Parents: This school's subscription has ended"),
+            };
+            foreach (var _Case in _Cases)
+            {
+                Exception _Error = Assert.ThrowsAny<Exception>(() => Scheduler.Preview(new TDatasourceSoldeDex(), _Case.Settings));
+                Assert.Equal(_Case.Message, _Error.Message);
 
-            string _Guid = Scheduler.NewGuid();
-            Scheduler _Run = Scheduler.Export(new TDatasourceSoldeDex(), _Wrong, _Guid, true);
-            Assert.Equal("Failed to sign in. Invalid login or password", _Run.Failed);
-            Assert.Null(_Run.Completed);
-            Assert.Empty(_Run.Added);
-            Assert.False(File.Exists(TDeltaManager.IntegrationHashFilePath(_Guid)));
-
-            object _Closed = new { UserName = "closed@school.example", Password = "Welcome-2024" };
-            _Error = Assert.ThrowsAny<Exception>(() => Scheduler.Preview(new TDatasourceSoldeDex(), _Closed));
-            Assert.Equal("Error querying Parents: This school's subscription has ended", _Error.Message);
-
-            _Guid = Scheduler.NewGuid();
-            _Run = Scheduler.Export(new TDatasourceSoldeDex(), _Closed, _Guid, true);
-            Assert.Equal("Error querying Parents: This school's subscription has ended", _Run.Failed);
-            Assert.Null(_Run.Completed);
-            Assert.Empty(_Run.Added);
-            Assert.False(File.Exists(TDeltaManager.IntegrationHashFilePath(_Guid)));
+                string _Guid = Scheduler.NewGuid();
+                Scheduler _Run = Scheduler.Export(new TDatasourceSoldeDex(), _Case.Settings, _Guid, true);
+                Assert.Equal(_Case.Message, _Run.Failed);
+                Assert.Null(_Run.Completed);
+                Assert.Empty(_Run.Added);
+                Assert.False(File.Exists(TDeltaManager.IntegrationHashFilePath(_Guid)));
+            }
         }
 
         [Fact]
