@@ -30,6 +30,8 @@ namespace Backend.Tests
             Assert.Equal("31", NumberWizard.GetCountryCodeFromNumber("+31205550101"));
             Assert.Equal("32", NumberWizard.GetCountryCodeFromNumber("+3235550104"));
             Assert.Equal("1", NumberWizard.GetCountryCodeFromNumber("+14155551000"));
+            Assert.Equal("44", NumberWizard.GetCountryCodeFromNumber("+442071234567"));
+            Assert.Equal("1", NumberWizard.GetCountryCodeFromNumber("+12125551234"));
         }
 
         [Fact]

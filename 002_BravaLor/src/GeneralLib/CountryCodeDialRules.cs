@@ -23,13 +23,13 @@ namespace BravaLor.GeneralLib
 			{
 				// The prefix is tried from four digits down to one, so a more specific entry wins
 				// over the shared code. For example, "+4412345" tries "4412" (no entry), then
-				// "441" (Channel Islands), and returns "441" before "44" is reached.
+				// "441" (Channel Islands), whose calling code 44 is returned.
 				string CountryCode = number.Substring(0, i);
 				var record = GetCountryDialRules(CountryCode);
 				string foundCountryCode = GetCountryDialRules(CountryCode).ListEntry;
-				// The value returned is the matched ListEntry string rather than the numeric
-				// country code, so a sub-region such as "6101" comes back instead of "61".
-				if (!string.IsNullOrEmpty(foundCountryCode)) return foundCountryCode;
+				// The value returned is the matched record's numeric calling code, so a
+				// sub-region such as "6101" gives "61".
+				if (!string.IsNullOrEmpty(foundCountryCode)) return record.CountryCode.ToString();
 			}
 			// When no prefix of one to four digits matches a ListEntry, the number is treated as
 			// Dutch.
