@@ -57,17 +57,18 @@ namespace Rus2015
     public class ContactsDatasource : SimpleEndpointConnectorDatasourceBase
     {
         private const int cSampleSize = 20;
+        private string _fileName;
         private ContactsFileConnector _connector;
         private List<string> _phoneProperties;
 
         protected override string DatasourceInitialize(string JsonDatasourceSettings, bool FullImport)
         {
-            string fileName = (string)JObject.Parse(JsonDatasourceSettings ?? "{}")["File"];
-            if (!File.Exists(fileName))
+            _fileName = (string)JObject.Parse(JsonDatasourceSettings ?? "{}")["File"];
+            if (!File.Exists(_fileName))
             {
-                throw new FileNotFoundException("Contacts file not found: " + fileName);
+                throw new FileNotFoundException("Contacts file not found: " + _fileName);
             }
-            _connector = new ContactsFileConnector(fileName);
+            _connector = new ContactsFileConnector(_fileName);
             _phoneProperties = null;
             InitializeConnector(_connector);
             return JsonDatasourceSettings;
@@ -75,8 +76,10 @@ namespace Rus2015
 
         protected override IEnumerable<DatasourceField> DatasourceAutoCreateFields()
         {
-            _connector.InitializeEndpoint(Endpoints().First());
-            _phoneProperties = PhoneProperties(_connector.ReadNextDataFromEndpoint(cSampleSize));
+            // The sample is read on a connector of its own, so it reports no progress of the read.
+            ContactsFileConnector sample = new ContactsFileConnector(_fileName);
+            sample.InitializeEndpoint(Endpoints().First());
+            _phoneProperties = PhoneProperties(sample.ReadNextDataFromEndpoint(cSampleSize));
             return new[]
             {
                 new DatasourceField { Identifier = constIdentifier, FieldLabel = "Id", FieldType = DatasourceFieldType.Custom },

@@ -117,7 +117,11 @@ namespace Backend.Tests
         public void TheComWrapperAnswersInCommaText()
         {
             ContactsDelphiComDll comDll = new ContactsDelphiComDll();
-            comDll.SetSettings("File=" + cContacts);
+            string contacts = Path.Combine(Path.GetTempPath(), "contacts=copy.json");
+            File.Copy(cContacts, contacts, true);
+            comDll.SetSettings("File=" + contacts);
+            string progress = null;
+            comDll.OnProgress += (index, count) => progress = index + "/" + count;
 
             Assert.Equal("\"\"\"Identifier\"\",\"\"DisplayName\"\",\"\"PhoneNumber\"\",\"\"PhoneLabel\"\",\"\"Type\"\"\",\"\"\"C\"\",\"\"C\"\",\"\"S\"\",\"\"C\"\",\"\"C\"\"\","
                 + "\"\"\"C1\"\",\"\"Anna de Vries\"\",\"\"+31 20 555 0101\"\",\"\"phone\"\",\"\"customers\"\"\"", comDll.RequestData(1));
@@ -126,8 +130,10 @@ namespace Backend.Tests
             Assert.True(comDll.ExportData(csv));
             string[] lines = File.ReadAllLines(csv);
             Assert.Equal(6, lines.Length);
+            Assert.Equal("5/5", progress);
             Assert.Equal("\"C3\",\"Carla \"\"CJ\"\" Smit\",\"+31 6 5555 0103\",\"mobile\",\"customers\"", lines[4]);
             File.Delete(csv);
+            File.Delete(contacts);
         }
     }
 }

@@ -166,8 +166,8 @@ namespace BravaLor.Datasources.DelphiComDll
         private string convertSettingsToJson(string DelphiComDllSettings)
         {
             // Expects "k1=v1,k2=v2". A pair without '=' makes Split('=')[1] throw, a repeated key
-            // throws in ToDictionary, and anything after a second '=' is dropped.
-            var settings = DelphiComDllSettings.Split(',').ToDictionary(s => s.Split('=')[0], s => s.Split('=')[1]);
+            // throws in ToDictionary, and a value keeps any further '='.
+            var settings = DelphiComDllSettings.Split(',').ToDictionary(s => s.Split('=')[0], s => s.Split(new[] { '=' }, 2)[1]);
 
             return JsonConvert.SerializeObject(settings);
         }

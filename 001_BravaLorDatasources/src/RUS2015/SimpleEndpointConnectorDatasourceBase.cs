@@ -108,6 +108,10 @@ namespace BravaLor.Datasources.RUS2015
                 {
                     if (this._endpointEnumerator.MoveNext())
                     {
+                        this.progress += this.endpointProgress;
+                        this.totalRecords += this.endpointTotalRecords;
+                        this.endpointProgress = 0;
+                        this.endpointTotalRecords = 0;
                         this.connector.InitializeEndpoint(this._endpointEnumerator.Current);
                     }
                     else
