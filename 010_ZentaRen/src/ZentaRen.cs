@@ -128,8 +128,8 @@ namespace ZentaRen
       }
       string email = (string)obj["email"];
       // Links the caller-lookup popup to the user's assigned tickets in the agent interface, built
-      // from the API base URL.
-      string popupUrl = mBaseUrl + "/agent/users/" + id + "/assigned_tickets";
+      // from the account's address without the API path.
+      string popupUrl = mBaseUrl.Replace("/api/v2", "") + "/agent/users/" + id + "/assigned_tickets";
       var row = new List<string>();
 
       // Column order must match the fields declared in CreateDatasourceFields.
@@ -343,9 +343,14 @@ namespace ZentaRen
       // ZENDESK rate limits are too strict. Request is often retried on errors.
       case HttpStatusCode.InternalServerError:
        Thread.Sleep(10000);
-       // A single retry after 10 seconds with the same request object; a second failure here is
-       // not caught and propagates to the caller.
-       Response = (HttpWebResponse)Request.GetResponse();
+       // A single retry after 10 seconds as a new request with the same headers; a second failure
+       // here is not caught and propagates to the caller.
+       var Repeat = (HttpWebRequest)WebRequest.Create(aUrl);
+       Repeat.Accept = Request.Accept;
+       Repeat.ContentType = Request.ContentType;
+       Repeat.Timeout = Request.Timeout;
+       Repeat.Headers.Add("Authorization", Request.Headers["Authorization"]);
+       Response = (HttpWebResponse)Repeat.GetResponse();
        break;
 
       // ZENDESK rate limit are too strict. Request is often retried on errors.

@@ -402,8 +402,16 @@ def quickbooks(req):
 
 
 # ---------------------------------------------------------------- Zendesk (<account>.zendesk.com)
+ZENDESK_FAILED = set()
+
+
 def zendesk(req):
     data = load('zendesk')
+    page_key = '%s?page=%s' % (req.path, req.arg('page', '1'))
+    with LOCK:
+        if page_key in data.get('fail_once', []) and page_key not in ZENDESK_FAILED:
+            ZENDESK_FAILED.add(page_key)
+            return reply(500, {'error': 'InternalServerError'})
     credentials = req.headers.get('Authorization', '')
     user = base64.b64decode(credentials[6:]).decode() if credentials.startswith('Basic ') else ''
     if not any(user in ('%s/token:%s' % (a['user'], a['api_key']), '%s:%s' % (a['user'], a['password'])) for a in data['accounts']):

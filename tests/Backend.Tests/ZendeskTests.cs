@@ -1,4 +1,5 @@
 using BravaLor.Datasource2;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 using Xunit;
@@ -17,17 +18,22 @@ namespace Backend.Tests
 
             Assert.Equal(112, _Result.DatasourceRows.Count);
             Assert.Equal(new[] { "9001", "+1 505 555 9001", "Wile E. Coyote", "", "wile@acme.example",
-                "https://support.zendesk.com/api/v2/agent/users/9001/assigned_tickets", "Phone", "User" }, _Result.DatasourceRows[0]);
+                "https://support.zendesk.com/agent/users/9001/assigned_tickets", "Phone", "User" }, _Result.DatasourceRows[0]);
             Assert.Equal("9003", _Result.DatasourceRows[1][0]);
         }
 
         [Fact]
         public void DeltaImportCarriesTheOrganisationsAndHandsOnOnlyTheChange()
         {
-            Scheduler[] _Runs = Scheduler.FullThenDelta(() => new TDatasourceZendesk(), cSettings, "zendesk", d =>
+            Scheduler[] _Runs;
+            // The second users page fails once with 500 and is asked again.
+            using (StubData.Change("zendesk", d => d["fail_once"] = new JArray("/api/v2/users?page=2")))
             {
-                d["users"][1]["phone"] = "+1 505 555 9002";
-            });
+                _Runs = Scheduler.FullThenDelta(() => new TDatasourceZendesk(), cSettings, "zendesk", d =>
+                {
+                    d["users"][1]["phone"] = "+1 505 555 9002";
+                });
+            }
 
             Assert.Equal(112, _Runs[0].Completed);
             Assert.Contains("\"Organization\":\"Acme Corp\"", _Runs[0].Record("+15055559001").Info);
