@@ -244,9 +244,9 @@ namespace RUCS2017DatasourceBusinessCentral
             HttpStatusCode? aResponseCode = null;
             string aResponseBody = null;
 
-            // No repeatable statuses and no delays, so a 401 here fails at once rather than
-            // renewing the token.
-            if (PerformHttpRequest(aRequest, new HttpStatusCode[] { }, false, true, new int[] { }, ref responseStatus, ref aResponseCode, ref aResponseBody))
+            // 401 is passed as a repeatable status with one 5000 ms delay;
+            // PerformHttpRequestBeforeRepeat renews the access token before that repeat.
+            if (PerformHttpRequest(aRequest, new HttpStatusCode[] { HttpStatusCode.Unauthorized }, false, true, new int[] { 5000 }, ref responseStatus, ref aResponseCode, ref aResponseBody))
             {
                 var aData = JObject.Parse(aResponseBody);
                 JArray aValue = (JArray)aData["value"];
@@ -298,6 +298,7 @@ namespace RUCS2017DatasourceBusinessCentral
             string aUrl = "https://login.microsoftonline.com/common/oauth2/v2.0/token";
             var aRequest = (HttpWebRequest)WebRequest.Create(aUrl);
             aRequest.Accept = "application/json";
+            aRequest.ContentType = "application/x-www-form-urlencoded";
             aRequest.Method = "POST";
             aRequest.Timeout = 60000;
 
@@ -366,8 +367,8 @@ namespace RUCS2017DatasourceBusinessCentral
             if (string.IsNullOrEmpty(mSettings.RefreshToken))
                 throw new ArgumentNullException("RefreshToken");
 
-            // A supplied access token skips renewal; if it has expired, the first contacts request
-            // gets 401 and renews it then.
+            // A supplied access token skips renewal; if it has expired, the companies request gets
+            // 401 and renews it then.
             if (!String.IsNullOrEmpty(mSettings.AccessToken))
             {
                 mAccessToken = mSettings.AccessToken;
@@ -407,6 +408,16 @@ namespace RUCS2017DatasourceBusinessCentral
                 FireLogEvent(TDatasourceLogLevelEnum.Debug, "PerformHttpRequestBeforeRepeat failed. Error: " + e.Message);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// A repeated request carries the access token that PerformHttpRequestBeforeRepeat renewed.
+        /// </summary>
+        protected override HttpWebRequest CopyRequest(HttpWebRequest aRequest)
+        {
+            HttpWebRequest aCopy = base.CopyRequest(aRequest);
+            aCopy.Headers["Authorization"] = "Bearer " + mAccessToken;
+            return aCopy;
         }
 
         /// <summary>

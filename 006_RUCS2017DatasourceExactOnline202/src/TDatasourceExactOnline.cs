@@ -148,7 +148,7 @@ namespace RUCS2017DatasourceExactOnline2022
             HttpStatusCode? responseCode = null;
             string responseBody = null;
             // A 401 is treated as repeatable. PerformHttpRequestBeforeRepeat refreshes the token
-            // before the retry, but this request object still carries the old bearer header.
+            // before the retry, which carries the new bearer header.
             if (PerformHttpRequest(request, new HttpStatusCode[] { HttpStatusCode.Unauthorized }, false, false, new int[] { 1000 }, ref responseStatus, ref responseCode, ref responseBody))
             {
                 JObject responseObject = JObject.Parse(responseBody);
@@ -690,7 +690,8 @@ namespace RUCS2017DatasourceExactOnline2022
             if ((aResponseStatus == WebExceptionStatus.ProtocolError) && (aResponseCode == HttpStatusCode.Unauthorized))
             {
                 string error = "";
-                if (UpdateAccessToken(ref error))
+                // An expiry that has passed makes this refresh from the current refresh token.
+                if (UpdateAccessTokenCheckExpired(mAccessToken, DateTime.MinValue, mRefreshToken, ref error))
                 {
                     return true;
                 }
@@ -703,6 +704,16 @@ namespace RUCS2017DatasourceExactOnline2022
             }
             else
                 return true;
+        }
+
+        /// <summary>
+        /// A repeated request carries the access token that PerformHttpRequestBeforeRepeat renewed.
+        /// </summary>
+        protected override HttpWebRequest CopyRequest(HttpWebRequest request)
+        {
+            HttpWebRequest copy = base.CopyRequest(request);
+            copy.Headers["Authorization"] = "Bearer " + mAccessToken;
+            return copy;
         }
 
         // Global registry functions

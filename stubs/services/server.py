@@ -111,6 +111,9 @@ class Request:
         return self.query.get(name, [default])[0]
 
     def form(self):
+        """The form body, or None unless it is sent as application/x-www-form-urlencoded."""
+        if (self.headers.get('Content-Type') or '').split(';')[0].strip().lower() != 'application/x-www-form-urlencoded':
+            return None
         return {k: v[0] for k, v in urllib.parse.parse_qs(self.body.decode('utf-8'), keep_blank_values=True).items()}
 
     def json(self):
@@ -134,6 +137,8 @@ def oauth_error(description):
 
 def refresh_grant(tokens, data, form, prefix, client=None):
     """A refresh_token or authorization_code grant for a known client, else a 400 refusal."""
+    if form is None:
+        return None, reply(400, {'error': 'invalid_request', 'error_description': 'The body must be application/x-www-form-urlencoded'})
     client_id, client_secret = client or (form.get('client_id'), form.get('client_secret'))
     if not tokens.known_client(data, client_id, client_secret):
         return None, oauth_error('Unknown client or wrong client secret')

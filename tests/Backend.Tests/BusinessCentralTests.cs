@@ -26,6 +26,11 @@ namespace Backend.Tests
 
             // A given access token is used as is: the refresh token is not even tried.
             Assert.Equal(100, Scheduler.Preview(new TDatasourceBusinessCentral(), new { AccessToken = "bc-access-token-1", RefreshToken = "unknown" }).DatasourceRows.Count);
+
+            // An access token that the service refuses is renewed from the refresh token.
+            object _Expired = new { AccessToken = "bc-at-expired-yesterday", RefreshToken = "bc-refresh-token-1" };
+            Assert.Equal(100, Scheduler.Preview(new TDatasourceBusinessCentral(), _Expired).DatasourceRows.Count);
+            Assert.Equal(108, Scheduler.Export(new TDatasourceBusinessCentral(), _Expired, Scheduler.NewGuid(), true).Completed);
         }
 
         [Fact]

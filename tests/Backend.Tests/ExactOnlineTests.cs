@@ -41,6 +41,11 @@ namespace Backend.Tests
             // An access token that stays valid for more than 10 s is used as is.
             object _Valid = new { ServerUrl = "https://start.exactonline.nl", AccessToken = "exact-access-token-1", AccessTokenExpires = DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"), RefreshToken = "unknown", Divisions = "2" };
             Assert.Equal(2, Scheduler.Preview(new TDatasourceExactOnline(), _Valid).DatasourceRows.Count);
+
+            // One that the service refuses before its expiry is renewed from the refresh token.
+            object _Refused = new { ServerUrl = "https://start.exactonline.nl", AccessToken = "exact-at-revoked", AccessTokenExpires = "2099-01-01 00:00:00", RefreshToken = "exact-refresh-token-1", Divisions = "2" };
+            Assert.Equal(2, Scheduler.Preview(new TDatasourceExactOnline(), _Refused).DatasourceRows.Count);
+            Assert.Equal(2, Scheduler.Export(new TDatasourceExactOnline(), _Refused, Scheduler.NewGuid(), true).Completed);
         }
 
         [Fact]

@@ -410,7 +410,11 @@ namespace BravaLor.Datasource2
             return _Records;
         }
 
-        private static HttpWebRequest CopyRequest(HttpWebRequest aRequest)
+        /// <summary>
+        /// The request that PerformHttpRequest sends again; a plug-in may put on it what
+        /// PerformHttpRequestBeforeRepeat renewed.
+        /// </summary>
+        protected virtual HttpWebRequest CopyRequest(HttpWebRequest aRequest)
         {
             HttpWebRequest _Copy = (HttpWebRequest)WebRequest.Create(aRequest.RequestUri);
             _Copy.Method = aRequest.Method;
