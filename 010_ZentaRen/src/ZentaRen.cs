@@ -345,12 +345,7 @@ namespace ZentaRen
        Thread.Sleep(10000);
        // A single retry after 10 seconds as a new request with the same headers; a second failure
        // here is not caught and propagates to the caller.
-       var Repeat = (HttpWebRequest)WebRequest.Create(aUrl);
-       Repeat.Accept = Request.Accept;
-       Repeat.ContentType = Request.ContentType;
-       Repeat.Timeout = Request.Timeout;
-       Repeat.Headers.Add("Authorization", Request.Headers["Authorization"]);
-       Response = (HttpWebResponse)Repeat.GetResponse();
+       Response = (HttpWebResponse)CopyRequest(Request).GetResponse();
        break;
 
       // ZENDESK rate limit are too strict. Request is often retried on errors.

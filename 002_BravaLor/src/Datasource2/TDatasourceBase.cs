@@ -411,8 +411,8 @@ namespace BravaLor.Datasource2
         }
 
         /// <summary>
-        /// The request that PerformHttpRequest sends again; a plug-in may put on it what
-        /// PerformHttpRequestBeforeRepeat renewed.
+        /// A new request with the URI, method and headers of aRequest, for sending it again; a
+        /// plug-in may put on it what PerformHttpRequestBeforeRepeat renewed.
         /// </summary>
         protected virtual HttpWebRequest CopyRequest(HttpWebRequest aRequest)
         {
