@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Backend.Tests
@@ -54,6 +55,11 @@ namespace Backend.Tests
 
             Assert.Equal(new[] { 2, 2, 1 }, pages);
             Assert.Equal(5, completed);
+
+            // A page size of 0 is refused instead of handing on empty pages for ever.
+            Task<DatasourceException> zeroPages = Task.Run(() => Assert.Throws<DatasourceException>(() => new ContactsDatasource().Export(new DatasourceExportRequest { JsonDatasourceSettings = cSettings, Reference = "test", TenantGuid = "t", IntegrationGuid = "i", PageSize = 0 })));
+            Assert.True(zeroPages.Wait(10000));
+            Assert.IsType<ArgumentOutOfRangeException>(zeroPages.Result.InnerException);
         }
 
         [Fact]

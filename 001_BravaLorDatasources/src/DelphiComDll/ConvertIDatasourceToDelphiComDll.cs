@@ -76,8 +76,9 @@ namespace BravaLor.Datasources.DelphiComDll
                 return true;
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                fireLog("ConvertIDatasourceToDelphiComDll ExportData failed: " + e.Message);
                 return false;
             }
 

@@ -500,6 +500,12 @@ namespace BravaLor.Datasources.RUS2015
             {
                 throw new ArgumentNullException("IntegrationGuid");
             }
+
+            // PageSize is the number of records handed on at a time and must be positive.
+            if (Request.PageSize <= 0)
+            {
+                throw new ArgumentOutOfRangeException("PageSize is out of range.");
+            }
         }
 
         private void validateGetDataRequest(DatasourceGetDataRequest Request)
@@ -623,9 +629,9 @@ namespace BravaLor.Datasources.RUS2015
         private DatasourceGetDataResult buildGetDataResult(int TotalRecords, IEnumerable<object> Data)
         {
             fireLog(DatasourceLogLevel.Debug, "Build data result.");
-            // Sets the status to Processing, so after a preview the status stays Processing rather
-            // than Idle.
-            fireStatusChanged(DatasourceStatus.Processing);
+            // The preview is done once its result is built, so the status goes back to Idle and a
+            // later Cancel is reported at once.
+            fireStatusChanged(DatasourceStatus.Idle);
             DatasourceGetDataResult datasourceGetDataResult = new DatasourceGetDataResult()
             {
                 JsonDatasourceSettings = _datasourceSettings,

@@ -79,9 +79,12 @@ namespace BravaLor.Datasources.RUS2015
 
             this._endpointEnumerator = this.connector.Endpoints().GetEnumerator();
             // Moves to the first endpoint before any read, because ReadNextDataFromEndpoint works
-            // on the endpoint last passed to InitializeEndpoint.
-            this._endpointEnumerator.MoveNext();
-            this.connector.InitializeEndpoint(this._endpointEnumerator.Current);
+            // on the endpoint last passed to InitializeEndpoint. Without endpoints there is
+            // nothing to read.
+            if (this._endpointEnumerator.MoveNext())
+                this.connector.InitializeEndpoint(this._endpointEnumerator.Current);
+            else
+                this.endpointsDone = true;
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace BravaLor.Datasources.RUS2015.Support
             }
             else
             {
-                ETA = null;
+                Percentage = null;
             }
         }
 

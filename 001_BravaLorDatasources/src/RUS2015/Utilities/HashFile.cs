@@ -191,6 +191,8 @@ namespace BravaLor.Datasources.RUS2015.Utilities
                 });
             }
 
+            sha.Dispose();
+
             // removing duplicates
             var ret = hashedData.GroupBy(r => r.Hash).Select(group => group.First()).ToList();
 
