@@ -70,7 +70,8 @@ def fill(value, n):
 
 class Tokens:
     """Tokens of one sign-in service. Issued refresh tokens are used once (the new one replaces
-    them); refresh and access tokens listed in the data stay valid."""
+    them) unless the data sets rotate_refresh_tokens to false; refresh and access tokens listed in
+    the data stay valid."""
 
     def __init__(self):
         self.access = set()
@@ -91,7 +92,8 @@ class Tokens:
     def use_refresh(self, data, token):
         with LOCK:
             if token in self.refresh:
-                self.refresh.discard(token)
+                if data.get('rotate_refresh_tokens', True):
+                    self.refresh.discard(token)
                 return True
         return token in data.get('refresh_tokens', [])
 
@@ -216,7 +218,9 @@ EXACT = Tokens()
 def exact_online(req):
     data = load('exactonline')
     if req.method == 'POST' and req.path == '/api/oauth2/token':
-        issued, error = refresh_grant(EXACT, data, req.form(), 'exact')
+        # Each server knows only the clients registered for it.
+        clients = [c for c in data['clients'] if req.host in c['hosts']]
+        issued, error = refresh_grant(EXACT, dict(data, clients=clients), req.form(), 'exact')
         if error:
             return error
         return reply(200, {'access_token': issued[0], 'expires_in': '600', 'refresh_token': issued[1]})
@@ -385,8 +389,10 @@ def intuit_token(req):
         issued, error = refresh_grant(INTUIT, data, req.form(), 'qb', client)
         if error:
             return error
-        return reply(200, {'token_type': 'bearer', 'expires_in': data.get('expires_in', 3600),
-                           'access_token': issued[0], 'refresh_token': issued[1]})
+        body = {'token_type': 'bearer', 'expires_in': data.get('expires_in', 3600), 'access_token': issued[0], 'refresh_token': issued[1]}
+        if req.form().get('grant_type') == 'refresh_token' and not data.get('rotate_refresh_tokens', True):
+            del body['refresh_token']  # a service that keeps its refresh tokens sends none back
+        return reply(200, body)
     return None
 
 

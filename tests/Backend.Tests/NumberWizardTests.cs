@@ -22,6 +22,11 @@ namespace Backend.Tests
             Assert.Equal("+3235550104", _Antwerp.InternationalFormat("03 555 01 04"));
             Assert.Equal("035550104", _Antwerp.NationalFormat("+3235550104"));
             Assert.Equal("0031205550101", _Antwerp.DialableNumber("+31 20 555 0101", 0, out _, out _));
+
+            // A short international number keeps its plus sign.
+            Assert.Equal("+35212345", _Amsterdam.InternationalFormat("+352 12345"));
+            Assert.Equal("+35212345", _Antwerp.InternationalFormat("+352 12345"));
+            Assert.Equal("+376123456", new NumberWizard("44", "20").InternationalFormat("+376 123 456"));
         }
 
         [Fact]

@@ -59,6 +59,11 @@ namespace Backend.Tests
                 Assert.Equal(0, Scheduler.Export(new TDatasourceQuickbooks(), new { RefreshToken = "qb-refresh-token-1", CompanyId = cCompany }, _Guid, false).Completed);
                 Assert.Equal("qb-refresh-token-1", StoredToken.Read("QuickBooks", _Guid + " InitialRefreshToken", cEntropy));
             }
+
+            // Without a stored refresh token the settings' token starts a new chain and is recorded as its start.
+            Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BravaLor\Datasources\QuickBooks", true).DeleteValue(_Guid);
+            Assert.Equal(0, Scheduler.Export(new TDatasourceQuickbooks(), new { RefreshToken = "qb-refresh-token-2", CompanyId = cCompany }, _Guid, false).Completed);
+            Assert.Equal("qb-refresh-token-2", StoredToken.Read("QuickBooks", _Guid + " InitialRefreshToken", cEntropy));
         }
 
         [Fact]
@@ -102,6 +107,12 @@ namespace Backend.Tests
                 Assert.Null(_Client.GetRefreshToken(_Code));
                 string _Expired = _Client.AuthorizationResult.access_token;
                 Assert.NotEqual(_Expired, _Client.GetAccessToken());
+            }
+            // A service that keeps its refresh token answers a refresh without one; the old one goes on working.
+            using (StubData.Change("quickbooks", d => { d["expires_in"] = 0; d["rotate_refresh_tokens"] = false; }))
+            {
+                Assert.NotEqual("", _Client.GetAccessToken());
+                Assert.NotEqual("", _Client.GetAccessToken());
             }
             string _Valid = _Client.GetAccessToken();
             Assert.Equal(_Valid, _Client.GetAccessToken());

@@ -31,7 +31,7 @@ namespace Backend.Tests
             return aDatasource.GetData(new TDatasourceDataPreviewRequest() { JsonDatasourceSettings = Json(aSettings), Reference = "test", RequestSize = aRequestSize });
         }
 
-        public static Scheduler Export(IDatasource aDatasource, object aSettings, string aGuid, bool aFull, object aFields = null)
+        public static Scheduler Export(IDatasource aDatasource, object aSettings, string aGuid, bool aFull, object aFields = null, int aPortionSize = 10000)
         {
             Scheduler _Scheduler = new Scheduler();
             aDatasource.OnLog += (s, e) => _Scheduler.Log.Add(e.Level + ": " + e.Message);
@@ -47,7 +47,7 @@ namespace Backend.Tests
                 DatasourceSettings = Json(aSettings),
                 DatasourceFields = aFields == null ? null : Json(aFields),
                 NumberSettings = Json(new { CountryCode = "31", AreaCode = "20" })
-            }, aFull);
+            }, aFull, aPortionSize);
             return _Scheduler;
         }
 
@@ -93,7 +93,7 @@ namespace Backend.Tests
     }
 
     /// <summary>
-    /// Reads a token that a plug-in keeps in the registry (DPAPI at machine scope, UTF-16).
+    /// Reads a token that a plug-in keeps in the registry (DPAPI for the current account only, UTF-16).
     /// </summary>
     internal static class StoredToken
     {
@@ -104,7 +104,7 @@ namespace Backend.Tests
             {
                 return null;
             }
-            byte[] _Data = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(_Value.ToString()), aEntropy, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+            byte[] _Data = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(_Value.ToString()), aEntropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
             return System.Text.Encoding.Unicode.GetString(_Data);
         }
     }

@@ -6,8 +6,8 @@ namespace BravaLor.Datasource2
 {
     /// <summary>
     /// Base for connectors whose settings carry an OAuth refresh token. The latest refresh token is
-    /// kept per integration in the registry, encrypted with DPAPI at machine scope, so any account
-    /// on this machine can read it back.
+    /// kept per integration in the registry, encrypted with DPAPI for the account that runs the
+    /// import, so no other account on this machine can read it back.
     /// </summary>
     public abstract class TDatasourceBaseOAuth : TDatasourceBase
     {
@@ -54,6 +54,8 @@ namespace BravaLor.Datasource2
             if (string.IsNullOrEmpty(_StoredRefreshToken))
             {
                 _CurrentRefreshToken = mOAuthSettings.RefreshToken;
+                // The settings token starts the chain, so it is recorded as the initial one.
+                _StoredInitialRefreshToken = "";
             }
             else
             {
@@ -153,14 +155,16 @@ namespace BravaLor.Datasource2
 
                 // CreateSubKey opens the key, or creates it if missing, and needs write access to
                 // HKLM. A missing value makes ToString throw, and the catch turns that into null.
-                var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase());
-                var _RegGuid = _RegistryKey.GetValue(IntegrationGuid + " InitialRefreshToken");
-                var _RegGuidtring = _RegGuid.ToString();
-                byte[] protectedData = Convert.FromBase64String(_RegGuidtring);
-                byte[] decodedArray = System.Security.Cryptography.ProtectedData.Unprotect(protectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
-                var result = Encoding.Unicode.GetString(decodedArray);
+                using (var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase()))
+                {
+                    var _RegGuid = _RegistryKey.GetValue(IntegrationGuid + " InitialRefreshToken");
+                    var _RegGuidtring = _RegGuid.ToString();
+                    byte[] protectedData = Convert.FromBase64String(_RegGuidtring);
+                    byte[] decodedArray = TDatasourceSupport.UnprotectToken(protectedData, cRegistryExtraPass);
+                    var result = Encoding.Unicode.GetString(decodedArray);
 
-                return result;
+                    return result;
+                }
             }
             catch (Exception e)
             {
@@ -176,16 +180,18 @@ namespace BravaLor.Datasource2
             {
                 FireLogEvent(TDatasourceLogLevelEnum.Trace, "Reading " + DatasourceCaption() + " refreshtoken");
 
-                var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase());
-                // The current refresh token is stored under the bare IntegrationGuid. The initial
-                // one uses the same name plus " InitialRefreshToken".
-                var _RegGuid = _RegistryKey.GetValue(IntegrationGuid);
-                var _RegGuidtring = _RegGuid.ToString();
-                byte[] protectedData = Convert.FromBase64String(_RegGuidtring);
-                byte[] decodedArray = System.Security.Cryptography.ProtectedData.Unprotect(protectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
-                var result = Encoding.Unicode.GetString(decodedArray);
+                using (var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase()))
+                {
+                    // The current refresh token is stored under the bare IntegrationGuid. The initial
+                    // one uses the same name plus " InitialRefreshToken".
+                    var _RegGuid = _RegistryKey.GetValue(IntegrationGuid);
+                    var _RegGuidtring = _RegGuid.ToString();
+                    byte[] protectedData = Convert.FromBase64String(_RegGuidtring);
+                    byte[] decodedArray = TDatasourceSupport.UnprotectToken(protectedData, cRegistryExtraPass);
+                    var result = Encoding.Unicode.GetString(decodedArray);
 
-                return result;
+                    return result;
+                }
             }
             catch (Exception e)
             {
@@ -204,11 +210,13 @@ namespace BravaLor.Datasource2
                 // Tokens are stored as UTF-16 (Encoding.Unicode), and the read methods must decode
                 // with the same encoding.
                 byte[] array = Encoding.Unicode.GetBytes(aRefreshToken);
-                byte[] protectedData = System.Security.Cryptography.ProtectedData.Protect(array, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+                byte[] protectedData = System.Security.Cryptography.ProtectedData.Protect(array, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.CurrentUser);
                 var encryptedValue = Convert.ToBase64String(protectedData);
 
-                var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase());
-                _RegistryKey.SetValue(IntegrationGuid + " InitialRefreshToken", encryptedValue);
+                using (var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase()))
+                {
+                    _RegistryKey.SetValue(IntegrationGuid + " InitialRefreshToken", encryptedValue);
+                }
             }
             catch (Exception e)
             {
@@ -224,11 +232,13 @@ namespace BravaLor.Datasource2
                 FireLogEvent(TDatasourceLogLevelEnum.Trace, "Writing " + DatasourceCaption() + " refreshtoken");
 
                 byte[] array = Encoding.Unicode.GetBytes(aRefreshToken);
-                byte[] protectedData = System.Security.Cryptography.ProtectedData.Protect(array, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+                byte[] protectedData = System.Security.Cryptography.ProtectedData.Protect(array, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.CurrentUser);
                 var encryptedValue = Convert.ToBase64String(protectedData);
 
-                var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase());
-                _RegistryKey.SetValue(IntegrationGuid, encryptedValue);
+                using (var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase()))
+                {
+                    _RegistryKey.SetValue(IntegrationGuid, encryptedValue);
+                }
             }
             catch (Exception e)
             {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Security.Cryptography;
 
 namespace BravaLor.Datasource2
 {
@@ -96,6 +97,23 @@ namespace BravaLor.Datasource2
             File.WriteAllText(_TempFilePath, JsonConvert.SerializeObject(aPhoneNumberRecords));
 
             return CompressFile(new FileInfo(_TempFilePath));
+        }
+
+        /// <summary>
+        /// Decrypts a token kept in the registry. Tokens are protected for the account that runs
+        /// the import, so no other account on this machine can read them; one protected at machine
+        /// scope before is still read.
+        /// </summary>
+        public static byte[] UnprotectToken(byte[] aProtectedData, byte[] aEntropy)
+        {
+            try
+            {
+                return ProtectedData.Unprotect(aProtectedData, aEntropy, DataProtectionScope.CurrentUser);
+            }
+            catch (CryptographicException)
+            {
+                return ProtectedData.Unprotect(aProtectedData, aEntropy, DataProtectionScope.LocalMachine);
+            }
         }
     }
 }

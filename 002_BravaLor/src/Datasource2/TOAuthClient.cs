@@ -91,23 +91,30 @@ namespace BravaLor.Datasource2
 
             try
             {
-                Stream _PostStream = request.GetRequestStream();
-                _PostStream.Write(_PostData, 0, _PostData.Length);
-                _PostStream.Close();
+                using (Stream _PostStream = request.GetRequestStream())
+                {
+                    _PostStream.Write(_PostData, 0, _PostData.Length);
+                }
 
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (Stream stream = response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(stream))
                 {
                     string _Response = reader.ReadToEnd();
-                    // This replaces the previous result even when the response has no
-                    // refresh_token, which drops the old refresh token.
-                    mAuthorizationResult = JsonConvert.DeserializeObject<TOAuthAuthorizationResult>(_Response);
+                    // A service that keeps its refresh token answers a refresh without one; the
+                    // refresh token that was sent then stays in use.
+                    TOAuthAuthorizationResult _Result = JsonConvert.DeserializeObject<TOAuthAuthorizationResult>(_Response);
+                    if (string.IsNullOrEmpty(_Result.refresh_token))
+                    {
+                        _Result.refresh_token = aDataToSend["refresh_token"];
+                    }
+                    mAuthorizationResult = _Result;
                     return true;
                 }
             }
             catch (WebException webEx)
             {
+                webEx.Response?.Close();
                 FireLogEvent(TDatasourceLogLevelEnum.Warning, $"WebException occurred in RequestAuthorization: e={webEx.Message}");
             }
             catch (Exception ex)

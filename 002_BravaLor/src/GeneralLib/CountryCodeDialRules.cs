@@ -164,7 +164,7 @@ namespace BravaLor.GeneralLib
 			{
 				// 4 digit numbers
 				if (PhoneNumber.StartsWith("0800") || 
-					PhoneNumber.StartsWith("0800") || 
+					PhoneNumber.StartsWith("0909") || 
 					PhoneNumber.StartsWith("0900") ||
 					PhoneNumber.StartsWith("0906"))
 				{

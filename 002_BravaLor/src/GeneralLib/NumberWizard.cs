@@ -46,7 +46,7 @@ namespace BravaLor.GeneralLib
                     if ((pln.Length > 10) && (pln[0] != '0') && !CountryCodeDialRules.IsNationalServiceNumber( countryCode, pln)) pln = "+" + pln;
 
                 if (countryCode == "31")
-                    if ((pln[0] != '0') && !CountryCodeDialRules.IsNationalServiceNumber(countryCode, pln))
+                    if ((pln[0] != '0') && (pln[0] != '+') && !CountryCodeDialRules.IsNationalServiceNumber(countryCode, pln))
                         switch (pln.Length) {
                             case 9: pln = "0" + pln;
                                 break;
@@ -55,7 +55,7 @@ namespace BravaLor.GeneralLib
                         }
 
                 if (countryCode == "32")
-                    if (pln[0] != '0' && !CountryCodeDialRules.IsNationalServiceNumber(countryCode, pln))
+                    if (pln[0] != '0' && pln[0] != '+' && !CountryCodeDialRules.IsNationalServiceNumber(countryCode, pln))
                         switch (pln.Length) 
                         {
                             case 9: 
@@ -71,7 +71,7 @@ namespace BravaLor.GeneralLib
                             pln = "+" + pln.Remove(0,2);
 
                 if (countryCode == "44") 
-                    if (pln[0] != '0' && !CountryCodeDialRules.IsNationalServiceNumber(countryCode, pln))
+                    if (pln[0] != '0' && pln[0] != '+' && !CountryCodeDialRules.IsNationalServiceNumber(countryCode, pln))
                         switch (pln.Length) 
                         {
                             case 10: pln = "0" + pln;
