@@ -142,9 +142,8 @@ namespace RUCS2017DatasourceBusinessCentral
                             string aCountry = (string)a_Object["country"] ?? "";
                             string aType = (string)a_Object["type"] ?? "";
 
-                            // Link that opens the contact record; the company name is inserted as
-                            // is, without URL encoding.
-                            string aPopUpUri = "https://businesscentral.dynamics.com/?company=" + aCompanyName + "&page=5050&dc=0&id=" + aGuid;
+                            // Link that opens the contact record; the company name is URL encoded.
+                            string aPopUpUri = "https://businesscentral.dynamics.com/?company=" + Uri.EscapeDataString(aCompanyName) + "&page=5050&dc=0&id=" + aGuid;
 
                             foreach (string aPhoneNumberTrimmed in aPhoneNumbers)
                             {
@@ -430,14 +429,16 @@ namespace RUCS2017DatasourceBusinessCentral
             {
                 FireLogEvent(TDatasourceLogLevelEnum.Debug, "Reading BusinessCentral initialrefreshtoken");
 
-                RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase);
-
-                string aRegistryProtectedData = aKeyProductBase.GetValue(IntegrationGuid + " InitialRefreshToken").ToString();
+                string aRegistryProtectedData;
+                using (RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase))
+                {
+                    aRegistryProtectedData = aKeyProductBase.GetValue(IntegrationGuid + " InitialRefreshToken").ToString();
+                }
                 byte[] aProtectedData = Convert.FromBase64String(aRegistryProtectedData);
 
-                // LocalMachine scope: any account on this machine can decrypt, but another machine
-                // cannot.
-                byte[] aUnprotectedData = System.Security.Cryptography.ProtectedData.Unprotect(aProtectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+                // Protected for the account that runs the import: no other account on this machine
+                // can decrypt it.
+                byte[] aUnprotectedData = TDatasourceSupport.UnprotectToken(aProtectedData, cRegistryExtraPass);
 
                 // Decoded as UTF-16, matching Encoding.Unicode in the write methods.
                 return Encoding.Unicode.GetString(aUnprotectedData);
@@ -459,12 +460,14 @@ namespace RUCS2017DatasourceBusinessCentral
             {
                 FireLogEvent(TDatasourceLogLevelEnum.Debug, "Reading BusinessCentral refreshtoken");
 
-                RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase);
-
-                string aRegistryProtectedData = aKeyProductBase.GetValue(IntegrationGuid).ToString();
+                string aRegistryProtectedData;
+                using (RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase))
+                {
+                    aRegistryProtectedData = aKeyProductBase.GetValue(IntegrationGuid).ToString();
+                }
                 byte[] aProtectedData = Convert.FromBase64String(aRegistryProtectedData);
 
-                byte[] aUnprotectedData = System.Security.Cryptography.ProtectedData.Unprotect(aProtectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+                byte[] aUnprotectedData = TDatasourceSupport.UnprotectToken(aProtectedData, cRegistryExtraPass);
 
                 return Encoding.Unicode.GetString(aUnprotectedData);
             }
@@ -487,11 +490,13 @@ namespace RUCS2017DatasourceBusinessCentral
 
                 // A null token makes GetBytes throw, which is logged here rather than propagated.
                 byte[] aUnprotectedData = Encoding.Unicode.GetBytes(aRefreshToken);
-                byte[] aProtectedData = System.Security.Cryptography.ProtectedData.Protect(aUnprotectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+                byte[] aProtectedData = System.Security.Cryptography.ProtectedData.Protect(aUnprotectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.CurrentUser);
                 string aRegistryProtectedData = Convert.ToBase64String(aProtectedData);
 
-                RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase);
-                aKeyProductBase.SetValue(IntegrationGuid + " InitialRefreshToken", aRegistryProtectedData);
+                using (RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase))
+                {
+                    aKeyProductBase.SetValue(IntegrationGuid + " InitialRefreshToken", aRegistryProtectedData);
+                }
             }
             catch (Exception e)
             {
@@ -510,11 +515,13 @@ namespace RUCS2017DatasourceBusinessCentral
                 FireLogEvent(TDatasourceLogLevelEnum.Debug, "Writing BusinessCentral refreshtoken");
 
                 byte[] aUnprotectedData = Encoding.Unicode.GetBytes(aRefreshToken);
-                byte[] aProtectedData = System.Security.Cryptography.ProtectedData.Protect(aUnprotectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+                byte[] aProtectedData = System.Security.Cryptography.ProtectedData.Protect(aUnprotectedData, cRegistryExtraPass, System.Security.Cryptography.DataProtectionScope.CurrentUser);
                 string aRegistryProtectedData = Convert.ToBase64String(aProtectedData);
 
-                RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase);
-                aKeyProductBase.SetValue(IntegrationGuid, aRegistryProtectedData);
+                using (RegistryKey aKeyProductBase = Registry.LocalMachine.CreateSubKey(cRegistryBase))
+                {
+                    aKeyProductBase.SetValue(IntegrationGuid, aRegistryProtectedData);
+                }
             }
             catch (Exception e)
             {

@@ -19,7 +19,7 @@ namespace Backend.Tests
             Assert.Equal(108, _Result.DatasourceRows.Count);
             Assert.Equal(105, _Result.DatasourceRows.Count(r => r[2] == "CRONUS NL"));
             Assert.Equal(new[] { "+32 3 555 02 01", "Brouwerij Vos", "Brouwerij Vos", "info@vos.example", "Markt 1 bus 2", "Antwerpen", "BE",
-                "https://businesscentral.dynamics.com/?company=CRONUS BE&page=5050&dc=0&id=be000000-0000-4000-8000-000000000001",
+                "https://businesscentral.dynamics.com/?company=CRONUS%20BE&page=5050&dc=0&id=be000000-0000-4000-8000-000000000001",
                 "be000000-0000-4000-8000-000000000001", "Company" }, _Result.DatasourceRows[105]);
             Assert.Equal("+32 475 55 02 01", _Result.DatasourceRows[106][0]);
             Assert.Equal(new[] { "+32 475 55 02 02", "Els Maes" }, _Result.DatasourceRows[107].Take(2));
@@ -43,7 +43,7 @@ namespace Backend.Tests
             });
 
             Assert.Equal(108, _Runs[0].Added.Count);
-            Assert.Equal("{\"DisplayName\":\"Brouwerij Vos\",\"Organization\":\"Brouwerij Vos\",\"Email\":\"info@vos.example\",\"Address\":\"Markt 1 bus 2\",\"City\":\"Antwerpen\",\"Country\":\"BE\",\"PopUpUri\":\"https://businesscentral.dynamics.com/?company=CRONUS BE&page=5050&dc=0&id=be000000-0000-4000-8000-000000000001\",\"Identifier\":\"be000000-0000-4000-8000-000000000001\",\"Type\":\"Company\"}",
+            Assert.Equal("{\"DisplayName\":\"Brouwerij Vos\",\"Organization\":\"Brouwerij Vos\",\"Email\":\"info@vos.example\",\"Address\":\"Markt 1 bus 2\",\"City\":\"Antwerpen\",\"Country\":\"BE\",\"PopUpUri\":\"https://businesscentral.dynamics.com/?company=CRONUS%20BE&page=5050&dc=0&id=be000000-0000-4000-8000-000000000001\",\"Identifier\":\"be000000-0000-4000-8000-000000000001\",\"Type\":\"Company\"}",
                 _Runs[0].Record("+3235550201").Info);
             Assert.Equal(new[] { "+32475550209" }, _Runs[1].Numbers);
             Assert.Equal(new[] { _Runs[0].Record("+32475550201").RusId.ToString() }, _Runs[1].Deleted);
