@@ -83,9 +83,9 @@ namespace RUCS2017DatasourceEfficy
         {
             try
             {
-                // The raw responses are re-read from the start on every call, so countTotal is
-                // what stops a second pass. When aTotal is null, both comparisons are false and
-                // reading continues.
+                // The raw responses are parsed again on every call, and countTotal rows of them were
+                // read by the calls before, so reading goes on from there and stops once all are
+                // read. When aTotal is null, both comparisons are false and reading continues.
                 if (aIndex >= aTotal || countTotal >= aTotal)
                 {
                     // Returning false signals that no more rows are available.
@@ -98,15 +98,16 @@ namespace RUCS2017DatasourceEfficy
                     // LoginCompany and LoginPerson, which only GetTotal calls here, so GetTotal
                     // has to run first.
                     XDocument doc1 = XDocument.Parse(scomp);
-                    IEnumerable<string> query1 = from c in doc1.Root.Descendants("row")
-                        select (string)c.Element("K_COMPANY").Value + "," + c.Element("NAME").Value + "," +
-                        c.Element("PHONE1").Value + "," + c.Element("PHONE2").Value + "," +
-                        c.Element("PHONE3").Value;
-                    List<string> companies = new List<string>();
+                    IEnumerable<string[]> query1 = from c in doc1.Root.Descendants("row")
+                        select new[] { c.Element("K_COMPANY").Value, c.Element("NAME").Value,
+                        c.Element("PHONE1").Value, c.Element("PHONE2").Value,
+                        c.Element("PHONE3").Value };
+                    List<string[]> companies = new List<string[]>();
                     companies = query1.ToList();
-                    foreach (string company in companies)
+                    // A later call goes on after the rows that the calls before it read.
+                    int rowsRead = countTotal;
+                    foreach (string[] rec in companies.Skip(rowsRead))
                     {
-                        var rec = company.Split(',').ToList();
                         string[] compRecord = ContactRecordCompany(rec[0], rec[1], rec[2], rec[3], rec[4]);
                         // Every row read counts, including skipped ones, because aTotal from
                         // GetTotal counts all rows. Counting only added records would keep
@@ -128,19 +129,24 @@ namespace RUCS2017DatasourceEfficy
                         }
                     }
 
+                    if (aList.Count >= aRequestSize)
+                    {
+                        return true;
+                    }
+
                     // Companies are always processed before contacts, so that _compPhoneNumbers is
                     // complete before contact numbers are checked against it.
                     XDocument doc2 = XDocument.Parse(spers); // returns user info, see LoginPerson()
                     _compPhoneNumbers.Sort();
-                    IEnumerable<string> query2 = from p in doc2.Root.Descendants("row")
-                        select (string)p.Element("K_CONTACT").Value + "," + p.Element("FIRSTNAME").Value + "," +
-                        p.Element("MIDDLENAME").Value + "," + p.Element("NAME").Value + "," +
-                        p.Element("PHONE1").Value + "," + p.Element("PHONE2").Value + "," +
-                        p.Element("PHONE3").Value;
+                    IEnumerable<string[]> query2 = from p in doc2.Root.Descendants("row")
+                        select new[] { p.Element("K_CONTACT").Value, p.Element("FIRSTNAME").Value,
+                        p.Element("MIDDLENAME").Value, p.Element("NAME").Value,
+                        p.Element("PHONE1").Value, p.Element("PHONE2").Value,
+                        p.Element("PHONE3").Value };
                     List<string> persons = new List<string>();
-                    foreach (var person in query2)
+                    foreach (var person in query2.Skip(Math.Max(0, rowsRead - companies.Count)))
                     {
-                        persons = person.Split(',').ToList();
+                        persons = person.ToList();
                         string[] persRecord = ContactRecordPerson(persons[0], persons[1], persons[2], persons[3],
                             persons[4], persons[5], persons[6]);
                         countTotal++;
@@ -537,12 +543,11 @@ namespace RUCS2017DatasourceEfficy
                 streamWriter.Write(strBody);
             }
 
-            WebResponse response = request.GetResponse();
-
-            Stream responseStream = response.GetResponseStream();
-            StreamReader streamReader = new StreamReader(responseStream);
-
-            scomp = streamReader.ReadToEnd();
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
+            {
+                scomp = streamReader.ReadToEnd();
+            }
             // A SOAP fault is raised with the server's own message.
             if (scomp.Contains("faultstring"))
             {
@@ -599,11 +604,11 @@ namespace RUCS2017DatasourceEfficy
                 streamWriter.Write(strBody);
             }
 
-            WebResponse response = request.GetResponse();
-
-            Stream responseStream = response.GetResponseStream();
-            StreamReader streamReader = new StreamReader(responseStream);
-            spers = streamReader.ReadToEnd();
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
+            {
+                spers = streamReader.ReadToEnd();
+            }
             // A SOAP fault is raised with the server's own message.
             if (spers.Contains("faultstring"))
             {

@@ -21,6 +21,21 @@ namespace Backend.Tests
             Assert.Equal(new[] { "1", "3", "11", "13" }, _Result.DatasourceRows.Select(r => r[0]));
             Assert.Equal(new[] { "11", "Jan van Damme", "", "+32 475 55 11 11", "", "https://demo.efficy.com/crm/view/Cont/11", "CONT" }, _Result.DatasourceRows[2]);
             Assert.Equal(new[] { "1", "Efficy Demo NV", "+32 2 555 01 01", "+32 2 555 01 02", "", "https://demo.efficy.com/crm/view/Comp/1", "COMP" }, _Result.DatasourceRows[0]);
+
+            // A comma in a name stays in the name.
+            using (StubData.Change("efficy", d => d["tables"]["COMPANIES"][0]["NAME"] = "Efficy Demo, NV"))
+            {
+                Assert.Equal(new[] { "1", "Efficy Demo, NV", "+32 2 555 01 01", "+32 2 555 01 02" }, Scheduler.Preview(new TDatasourceEfficy(), cSettings).DatasourceRows[0].Take(4));
+            }
+        }
+
+        [Fact]
+        public void AnImportInSmallPortionsReadsEveryRowOnce()
+        {
+            // Without an integration the portion size holds, so the rows are read over several calls.
+            Scheduler _Run = Scheduler.Export(new TDatasourceEfficy(), cSettings, "", true, aPortionSize: 2);
+
+            Assert.Equal(new[] { "+3225550101", "+3225550102", "+32475551111", "+32476551313", "+3525550303" }, _Run.Numbers.OrderBy(n => n, StringComparer.Ordinal));
         }
 
         [Fact]
