@@ -458,9 +458,17 @@ namespace RUCS2017DatasourceExactOnline2022
             request.Method = "POST";
             request.Timeout = 60000;
 
+            // The refresh is signed with the client registered for the settings' server.
+            ExactOnlineServer server = mServers.Find(s => s.ServerUrl == mSettings.ServerUrl);
+            if (server == null)
+            {
+                aError = "Invalid ServerUrl: " + mSettings.ServerUrl;
+                return false;
+            }
+
             NameValueCollection parameters = HttpUtility.ParseQueryString(string.Empty);
-            parameters["client_id"] = "YOUR_INTL_CLIENT_ID";
-            parameters["client_secret"] = "YOUR_INTL_CLIENT_SECRET";
+            parameters["client_id"] = server.ClientId;
+            parameters["client_secret"] = server.ClientSecret;
             parameters["grant_type"] = "refresh_token";
             parameters["refresh_token"] = aRefreshToken;
 
@@ -726,7 +734,7 @@ namespace RUCS2017DatasourceExactOnline2022
                 // Tokens are stored per integration under HKLM, with value names prefixed by
                 // IntegrationGuid, so several integrations can share the key. Writing needs rights
                 // to HKLM.
-                RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, false);
+                using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, false))
                 if (registryKey != null)
                 {
                     string cValueName1 = IntegrationGuid + "_accesstoken";
@@ -762,7 +770,7 @@ namespace RUCS2017DatasourceExactOnline2022
             {
                 // The key is created if it is absent. The initial refresh token is only written
                 // when one is passed, so an existing stored value stays unless it is overwritten.
-                RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, true) ?? Microsoft.Win32.Registry.LocalMachine.CreateSubKey(cTokensRegistryKey, true);
+                using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, true) ?? Microsoft.Win32.Registry.LocalMachine.CreateSubKey(cTokensRegistryKey, true))
                 if (registryKey != null)
                 {
                     string cValueName1 = IntegrationGuid + "_accesstoken";
@@ -827,7 +835,12 @@ namespace RUCS2017DatasourceExactOnline2022
         {
             if (IntegrationGuid == "")
             {
-                // Means this is a query, instead of an import. So we don't need the registry tokens.
+                // Means this is a query, instead of an import. So we don't need the registry tokens;
+                // tokens renewed earlier in this query are used again.
+                if (!string.IsNullOrEmpty(mAccessToken))
+                {
+                    return UpdateAccessTokenCheckExpired(mAccessToken, mAccessTokenExpires, mRefreshToken, ref aError);
+                }
                 var dt = DateTime.ParseExact(mSettings.AccessTokenExpires, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 return UpdateAccessTokenCheckExpired(mSettings.AccessToken, dt, mSettings.RefreshToken, ref aError);
             }

@@ -38,6 +38,19 @@ namespace Backend.Tests
             Assert.Equal(new[] { "Hoofdweg 1a", "Postbus 12" }, _Result.DatasourceRows.Skip(3).Take(2).Select(r => r[4]));
             Assert.EndsWith("&_Division_=2", _Result.DatasourceRows[6][7]);
 
+            // Tokens renewed for the first page serve the later ones; the spent settings' refresh token is not sent again.
+            TDatasourceExactOnline _Query = new TDatasourceExactOnline();
+            IDisposable _Spent = null;
+            _Query.OnProgressInfo += (s, e) => _Spent = _Spent ?? StubData.Change("exactonline", d => ((JArray)d["refresh_tokens"]).Remove(d["refresh_tokens"].First(t => (string)t == "exact-refresh-token-2")));
+            try
+            {
+                Assert.Equal(7, Scheduler.Preview(_Query, Settings("exact-refresh-token-2")).DatasourceRows.Count);
+            }
+            finally
+            {
+                _Spent?.Dispose();
+            }
+
             // An access token that stays valid for more than 10 s is used as is.
             object _Valid = new { ServerUrl = "https://start.exactonline.nl", AccessToken = "exact-access-token-1", AccessTokenExpires = DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"), RefreshToken = "unknown", Divisions = "2" };
             Assert.Equal(2, Scheduler.Preview(new TDatasourceExactOnline(), _Valid).DatasourceRows.Count);
