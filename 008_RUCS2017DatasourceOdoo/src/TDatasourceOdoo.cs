@@ -296,9 +296,9 @@ namespace RUCS2017DatasourceOdoo
                 Models1.Url = mSettings.url + "/xmlrpc/2/common";
                 object LoginId = Models1.GetID(mSettings.database, mSettings.user, mSettings.password, Params);
                 FireLogEvent(TDatasourceLogLevelEnum.Info, "Login result: " + LoginId.ToString());
-                // Whatever the server returns is stored as text and later sent as the uid
-                // argument.
-                mLoginId = LoginId.ToString();
+                // The uid is stored as text and later sent as the uid argument. A wrong user or
+                // password gives false, which leaves the login id empty.
+                mLoginId = (LoginId is bool) ? "" : LoginId.ToString();
             }
             catch (XmlRpcFaultException e)
             {

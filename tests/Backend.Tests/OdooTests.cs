@@ -43,7 +43,7 @@ namespace Backend.Tests
         public void APlainHttpUrlOrAWrongPasswordIsRefused()
         {
             Assert.Equal("Url must be https", Assert.ThrowsAny<Exception>(() => Scheduler.Preview(new TDatasourceOdoo(), Settings("http://demo.odoo.com"))).Message);
-            Assert.Equal("XmlRpc exception while trying to retrieve contacts: 3, Access Denied",
+            Assert.Equal("Failed to sign in",
                 Assert.ThrowsAny<Exception>(() => Scheduler.Preview(new TDatasourceOdoo(), Settings(aPassword: "wrong"))).Message);
         }
     }
