@@ -152,19 +152,17 @@ namespace RUCS2017DatasourceQuickbooks
 
       httpWebRequest.Timeout = 5000; // 5 secs
 
-      // The body is written before the Authorization header is set. The header is added to the
-      // request object afterwards, before GetResponse sends it.
+      // This is the HTTP Basic client credential: the client id and secret joined by a colon and
+      // Base64 encoded. Headers are set before the body is written, since writing starts the request.
+      byte[] bytes = System.Text.Encoding.ASCII.GetBytes(cClientId + ":" + cClientSecret);
+
+      httpWebRequest.Headers["Authorization"] = "Basic " + Convert.ToBase64String(bytes);
+
       using (var streamWriter = httpWebRequest.GetRequestStream())
       {
         byte[] byteArray = Encoding.UTF8.GetBytes(postData);
         streamWriter.Write(byteArray, 0, byteArray.Length);
       }
-
-      // This is the HTTP Basic client credential: the client id and secret joined by a colon and
-      // Base64 encoded.
-      byte[] bytes = System.Text.Encoding.ASCII.GetBytes(cClientId + ":" + cClientSecret);
-
-      httpWebRequest.Headers["Authorization"] = "Basic " + Convert.ToBase64String(bytes);
 
       using (var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
       using (var responseStream = httpResponse.GetResponseStream())
