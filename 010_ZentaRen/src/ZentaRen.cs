@@ -342,6 +342,7 @@ namespace ZentaRen
      {
       // ZENDESK rate limits are too strict. Request is often retried on errors.
       case HttpStatusCode.InternalServerError:
+       ErrorResponse.Close();
        Thread.Sleep(10000);
        // A single retry after 10 seconds as a new request with the same headers; a second failure
        // here is not caught and propagates to the caller.
@@ -351,6 +352,7 @@ namespace ZentaRen
       // ZENDESK rate limit are too strict. Request is often retried on errors.
       case (HttpStatusCode)429:
        FireLogEvent(TDatasourceLogLevelEnum.Info, "Zendesk url " + aUrl + " returned 429-TooManyRequests. Waiting 30 seconds.");
+       ErrorResponse.Close();
        Thread.Sleep(30000);
        // Retries recursively with a higher count; together with the check at the top this allows
        // up to eleven waits of 30 seconds before giving up.
