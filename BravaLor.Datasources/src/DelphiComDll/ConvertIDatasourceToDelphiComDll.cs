@@ -126,7 +126,7 @@ namespace BravaLor.Datasources.DelphiComDll
 
             try
             {
-                var result = _datasource.GetData(new DatasourceGetDataRequest { JsonDatasourceSettings = this.JsonSettings, Reference = "ConvertIDatasourceToDelphiComDll_Test", Size = 1 });
+                _datasource.GetData(new DatasourceGetDataRequest { JsonDatasourceSettings = this.JsonSettings, Reference = "ConvertIDatasourceToDelphiComDll_Test", Size = 1 });
                 // An empty string means success, and otherwise the exception message is returned
                 // as the error text.
                 return "";

@@ -335,31 +335,31 @@ namespace BravaLor.Datasources.RUS2015
         /// <summary>
         /// returns wether a passed string is most likely to be a valid phonenumber
         /// </summary>
-        /// <param name="String"></param>
+        /// <param name="Value"></param>
         /// <returns></returns>
-        public static bool IsPhoneNumber(string String)
+        public static bool IsPhoneNumber(string Value)
         {
             try
             {
                 // for phone number there should be no alpha characters;
-                int Alpha = System.Text.RegularExpressions.Regex.Matches(String, @"[a-zA-Z]").Count;
+                int Alpha = System.Text.RegularExpressions.Regex.Matches(Value, @"[a-zA-Z]").Count;
                 if (Alpha > 0)
                 {
                     return false;
                 }
 
                 // first count the amount of numbers
-                int Numerics = System.Text.RegularExpressions.Regex.Matches(String, @"[0-9]").Count;
+                int Numerics = System.Text.RegularExpressions.Regex.Matches(Value, @"[0-9]").Count;
 
                 // then calculate percentage of numbers
-                int percentagenum = (int)Math.Round((double)(100 * Numerics) / String.Length);
+                int percentagenum = (int)Math.Round((double)(100 * Numerics) / Value.Length);
 
                 // phone numbers with international code 
                 bool internationalphone=false;
 
                 // Example: "+31 20 123 4567" has 11 digits and starts with "+", so it passes even
                 // if separators lower the digit share.
-                if (String.StartsWith("+") && Numerics > 8 && Numerics <= 15)
+                if (Value.StartsWith("+") && Numerics > 8 && Numerics <= 15)
                 {
                     internationalphone = true;
                 }
@@ -385,7 +385,7 @@ namespace BravaLor.Datasources.RUS2015
             {
                 try
                 {
-                    var obj = JToken.Parse(strInput);
+                    JToken.Parse(strInput);
                     return true;
                 }
                 catch (JsonReaderException jex)
@@ -632,14 +632,13 @@ namespace BravaLor.Datasources.RUS2015
             // The preview is done once its result is built, so the status goes back to Idle and a
             // later Cancel is reported at once.
             fireStatusChanged(DatasourceStatus.Idle);
-            DatasourceGetDataResult datasourceGetDataResult = new DatasourceGetDataResult()
+            return new DatasourceGetDataResult()
             {
                 JsonDatasourceSettings = _datasourceSettings,
                 JsonDatasourceFields = JsonConvert.SerializeObject(_datasourceFields),
                 Data = Data,
                 TotalRecords = TotalRecords
             };
-            return (datasourceGetDataResult);
         }
 
         /// <summary>

@@ -125,17 +125,17 @@ namespace BravaLor.Datasources.RUS2015
             }
 
             var availableItems = this.simpleData.Count;
-            var _count = Portion;
+            var count = Portion;
             // For example, with Portion 100 and 40 buffered after all endpoints finish, 40 are
             // returned and reading is marked finished.
             if (availableItems <= Portion)
             {
-                _count = availableItems;
+                count = availableItems;
                 if (this.endpointsDone) this.FinishedReading = true;
             }
 
-            var returnData = this.simpleData.GetRange(0, _count);
-            this.simpleData.RemoveRange(0, _count);
+            var returnData = this.simpleData.GetRange(0, count);
+            this.simpleData.RemoveRange(0, count);
 
             return returnData;
         }

@@ -60,14 +60,14 @@ namespace BravaLor.Datasources.RUS2015.Support
             if ((EndpointTotalRecords != null) && (EndpointProgress > 0) && (EndpointProgress < EndpointTotalRecords))
             {
                 var avgTicks = this.Elapsed_Total.Ticks / this.EndpointProgress;
-                var totalTicks = avgTicks * ((long?)EndpointTotalRecords);
+                var totalTicks = avgTicks * EndpointTotalRecords;
                 var total = new TimeSpan(totalTicks.Value);
 
                 var remaining = total.Subtract(this.Elapsed_Total);
 
                 if (ETA.HasValue)
                 {
-                    ETA = new TimeSpan(((TimeSpan)(ETA)).Add(remaining).Ticks / 2);
+                    ETA = new TimeSpan(ETA.Value.Add(remaining).Ticks / 2);
                 }
                 else
                 {

@@ -73,39 +73,38 @@ namespace BravaLor.Datasources.RUS2015.Utilities
         public IEnumerable<HashRecord> NewHashRecords(IEnumerable<object> data)
         {
             // Identical records collapse to one hash here.
-            var _un_processed = this.calculateHashRecords(data);
-            var _processed = _un_processed;
+            var hashRecords = this.calculateHashRecords(data);
 
             if ((this._deleteHashes != null) && File.Exists(this._deleteHashes))
             {
                 // Seen hashes are removed from the delete list, so records that are unchanged or
                 // changed but still present are never reported as deleted.
-                var _persistState = File.ReadAllLines(this._deleteHashes).Except(_processed.Select(h => h.Hash));
-                File.WriteAllLines(this._deleteHashes, _persistState);
+                var remainingDeleteHashes = File.ReadAllLines(this._deleteHashes).Except(hashRecords.Select(h => h.Hash));
+                File.WriteAllLines(this._deleteHashes, remainingDeleteHashes);
             }
 
             if (File.Exists(this._currentHashFile))
             {
                 // Hashes already stored from the last run belong to unchanged records; they are
                 // carried into the new file but not returned.
-                var existing = _processed.Select(h => h.Hash).Intersect(File.ReadAllLines(this._currentHashFile)).ToList();
+                var existing = hashRecords.Select(h => h.Hash).Intersect(File.ReadAllLines(this._currentHashFile)).ToList();
 
                 if (File.Exists(this._newHashFile))
                 {
-                    var current = File.ReadAllLines(this._newHashFile).Intersect(_processed.Select(h => h.Hash)).ToList();
+                    var current = File.ReadAllLines(this._newHashFile).Intersect(hashRecords.Select(h => h.Hash)).ToList();
                     // Skips unchanged hashes already written earlier in this run, so calling this
                     // once per portion does not append them twice.
                     existing = existing.Except(current).ToList();
                 }
                 
-                _processed = _processed.Where(h => !existing.Contains(h.Hash));
+                hashRecords = hashRecords.Where(h => !existing.Contains(h.Hash));
                 File.AppendAllLines(this._newHashFile, existing);
             }
 
-            File.AppendAllLines(this._newHashFile, _processed.Select(s => s.Hash));
+            File.AppendAllLines(this._newHashFile, hashRecords.Select(s => s.Hash));
 
             // Only new or changed records are returned; a changed record has a new hash.
-            return _processed;
+            return hashRecords;
         }
 
         /// <summary>
