@@ -157,13 +157,10 @@ namespace BravaLor.Datasource2
                 // HKLM. A missing value makes ToString throw, and the catch turns that into null.
                 using (var _RegistryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryBase()))
                 {
-                    var _RegGuid = _RegistryKey.GetValue(IntegrationGuid + " InitialRefreshToken");
-                    var _RegGuidtring = _RegGuid.ToString();
-                    byte[] protectedData = Convert.FromBase64String(_RegGuidtring);
+                    var _RegValue = _RegistryKey.GetValue(IntegrationGuid + " InitialRefreshToken");
+                    byte[] protectedData = Convert.FromBase64String(_RegValue.ToString());
                     byte[] decodedArray = TDatasourceSupport.UnprotectToken(protectedData, cRegistryExtraPass);
-                    var result = Encoding.Unicode.GetString(decodedArray);
-
-                    return result;
+                    return Encoding.Unicode.GetString(decodedArray);
                 }
             }
             catch (Exception e)
@@ -184,13 +181,10 @@ namespace BravaLor.Datasource2
                 {
                     // The current refresh token is stored under the bare IntegrationGuid. The initial
                     // one uses the same name plus " InitialRefreshToken".
-                    var _RegGuid = _RegistryKey.GetValue(IntegrationGuid);
-                    var _RegGuidtring = _RegGuid.ToString();
-                    byte[] protectedData = Convert.FromBase64String(_RegGuidtring);
+                    var _RegValue = _RegistryKey.GetValue(IntegrationGuid);
+                    byte[] protectedData = Convert.FromBase64String(_RegValue.ToString());
                     byte[] decodedArray = TDatasourceSupport.UnprotectToken(protectedData, cRegistryExtraPass);
-                    var result = Encoding.Unicode.GetString(decodedArray);
-
-                    return result;
+                    return Encoding.Unicode.GetString(decodedArray);
                 }
             }
             catch (Exception e)

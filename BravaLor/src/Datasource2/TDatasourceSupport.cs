@@ -65,8 +65,6 @@ namespace BravaLor.Datasource2
 
             using (FileStream _OriginalFileStream = aUncompressedFileInfo.OpenRead())
             {
-                var _FileAttr = File.GetAttributes(aUncompressedFileInfo.FullName);
-
                 // Hidden files and files already ending in .gz are skipped. The .gz path is still
                 // returned even though nothing was written.
                 if ((File.GetAttributes(aUncompressedFileInfo.FullName) & FileAttributes.Hidden) != FileAttributes.Hidden & aUncompressedFileInfo.Extension != ".gz")

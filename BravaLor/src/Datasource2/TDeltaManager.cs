@@ -129,15 +129,12 @@ namespace BravaLor.Datasource2
         /// </summary>
         public static string IntegrationHashFilePath(string aIntegrationGuid)
         {
-            SHA1 _SHA1CryptoServiceProvider = SHA1.Create();
-            byte[] array = _SHA1CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(aIntegrationGuid));
-            StringBuilder stringBuilder = new StringBuilder(array.Length * 2);
-            byte[] array2 = array;
-            foreach (byte b in array2)
+            SHA1 _SHA1 = SHA1.Create();
+            byte[] _Hash = _SHA1.ComputeHash(Encoding.UTF8.GetBytes(aIntegrationGuid));
+            StringBuilder stringBuilder = new StringBuilder(_Hash.Length * 2);
+            foreach (byte b in _Hash)
             {
-                string format = "{0:x2}";
-                object[] args = new object[1] { b };
-                stringBuilder.AppendFormat(format, args);
+                stringBuilder.AppendFormat("{0:x2}", b);
             }
             return Path.Combine(Path.GetTempPath(), "Datasource64." + stringBuilder.ToString() + ".hash");
         }

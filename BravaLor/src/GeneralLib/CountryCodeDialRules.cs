@@ -26,7 +26,7 @@ namespace BravaLor.GeneralLib
 				// "441" (Channel Islands), whose calling code 44 is returned.
 				string CountryCode = number.Substring(0, i);
 				var record = GetCountryDialRules(CountryCode);
-				string foundCountryCode = GetCountryDialRules(CountryCode).ListEntry;
+				string foundCountryCode = record.ListEntry;
 				// The value returned is the matched record's numeric calling code, so a
 				// sub-region such as "6101" gives "61".
 				if (!string.IsNullOrEmpty(foundCountryCode)) return record.CountryCode.ToString();

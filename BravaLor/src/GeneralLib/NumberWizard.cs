@@ -191,7 +191,7 @@ namespace BravaLor.GeneralLib
             this.countryName = cdr.Name;
             
             //omit the long distance access code from areaCode
-            if (!string.IsNullOrEmpty(areaCode) && areaCode.IndexOf(longDistanceAccessCode) == 0) this.areaCode = (areaCode).Remove(0, longDistanceAccessCode.Length);
+            if (!string.IsNullOrEmpty(areaCode) && areaCode.IndexOf(longDistanceAccessCode) == 0) this.areaCode = areaCode.Remove(0, longDistanceAccessCode.Length);
             else this.areaCode = areaCode;
 
         }
@@ -322,7 +322,7 @@ namespace BravaLor.GeneralLib
             }
             catch (Exception e)
             {
-                error = "Number normalization error: " + e.Message.ToString();
+                error = "Number normalization error: " + e.Message;
                 info = "";
                 return "";
             }
