@@ -86,7 +86,7 @@ namespace RUCS2017DatasourceSoldeDex
                                     data.Add((string)parent.link ?? "");
                                     // Each row is trimmed and ordered phone, name, link, the same
                                     // order as the declared fields.
-                                    aList.Add(data.Select(d => (d.Trim())).ToArray());
+                                    aList.Add(data.Select(d => d.Trim()).ToArray());
 
                                     if (aList.Count >= aRequestSize) break;
                                 }
