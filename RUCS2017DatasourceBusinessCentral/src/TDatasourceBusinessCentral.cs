@@ -108,21 +108,21 @@ namespace RUCS2017DatasourceBusinessCentral
                 {
                     foreach (var aObject in aValue)
                     {
-                        var a_Object = (JObject)aObject;
+                        var aContact = (JObject)aObject;
                         mContactIndex++;
 
-                        string aGuid = (string)a_Object["id"];
+                        string aGuid = (string)aContact["id"];
                         // A set, so a contact whose phone and mobile numbers are equal yields a
                         // single row.
                         var aPhoneNumbers = new HashSet<string>();
 
-                        string aPhoneNumber = (string)a_Object["phoneNumber"];
+                        string aPhoneNumber = (string)aContact["phoneNumber"];
                         if (!String.IsNullOrEmpty(aPhoneNumber))
                         {
                             aPhoneNumbers.Add(aPhoneNumber);
                         }
 
-                        string aMobilePhoneNumber = (string)a_Object["mobilePhoneNumber"];
+                        string aMobilePhoneNumber = (string)aContact["mobilePhoneNumber"];
                         if (!String.IsNullOrEmpty(aMobilePhoneNumber))
                         {
                             aPhoneNumbers.Add(aMobilePhoneNumber);
@@ -132,26 +132,26 @@ namespace RUCS2017DatasourceBusinessCentral
                         // since the id builds the link and the phone is the lookup key.
                         if (!String.IsNullOrEmpty(aGuid) && (aPhoneNumbers.Count > 0))
                         {
-                            string aDisplayName = (string)a_Object["displayName"] ?? "";
-                            string aCompany = (string)a_Object["companyName"] ?? "";
-                            string aEmailAddress = (string)a_Object["email"] ?? "";
+                            string aDisplayName = (string)aContact["displayName"] ?? "";
+                            string aCompany = (string)aContact["companyName"] ?? "";
+                            string aEmailAddress = (string)aContact["email"] ?? "";
                             // Either address line may be null; string concatenation treats null as
                             // empty, so "Main St" plus null gives "Main St" after Trim.
-                            string aAddress = ((string)a_Object["addressLine1"] + " " + (string)a_Object["addressLine2"]).Trim();
-                            string aCity = (string)a_Object["city"] ?? "";
-                            string aCountry = (string)a_Object["country"] ?? "";
-                            string aType = (string)a_Object["type"] ?? "";
+                            string aAddress = ((string)aContact["addressLine1"] + " " + (string)aContact["addressLine2"]).Trim();
+                            string aCity = (string)aContact["city"] ?? "";
+                            string aCountry = (string)aContact["country"] ?? "";
+                            string aType = (string)aContact["type"] ?? "";
 
                             // Link that opens the contact record; the company name is URL encoded.
                             string aPopUpUri = "https://businesscentral.dynamics.com/?company=" + Uri.EscapeDataString(aCompanyName) + "&page=5050&dc=0&id=" + aGuid;
 
-                            foreach (string aPhoneNumberTrimmed in aPhoneNumbers)
+                            foreach (string aContactPhoneNumber in aPhoneNumbers)
                             {
                                 // Column order must match the field order in
                                 // CreateDatasourceFields.
                                 var aRow = new List<string>();
 
-                                aRow.Add(aPhoneNumberTrimmed);
+                                aRow.Add(aContactPhoneNumber);
                                 aRow.Add(aDisplayName);
                                 aRow.Add(aCompany);
                                 aRow.Add(aEmailAddress);
@@ -253,10 +253,10 @@ namespace RUCS2017DatasourceBusinessCentral
                 {
                     foreach (var aObject in aValue)
                     {
-                        var a_Object = (JObject)aObject;
+                        var aCompany = (JObject)aObject;
 
-                        string aId = (string)a_Object["id"];
-                        string aName = (string)a_Object["name"];
+                        string aId = (string)aCompany["id"];
+                        string aName = (string)aCompany["name"];
                         if (!String.IsNullOrEmpty(aId) && !String.IsNullOrEmpty(aName))
                         {
                             mCompanies[aId] = aName;
