@@ -25,8 +25,8 @@ namespace RUCS2017DatasourceEfficy
         /// <summary>
         /// These 2 variables contain the data on all the contacts and companies.
         /// </summary>
-        private string scomp = null;
-        private string spers = null;
+        private string _companiesResponse = null;
+        private string _contactsResponse = null;
         private string _database = "";
         /// <summary>
         /// Company phone numbers collected while building company records. Contact numbers found
@@ -63,9 +63,7 @@ namespace RUCS2017DatasourceEfficy
                 aRequestSize = 1000000;
             }
 
-            var returnValue = AddDatasourceRowsContacts(ref aIndex, aRequestSize, aTotal, aList);
-
-            return returnValue;
+            return AddDatasourceRowsContacts(ref aIndex, aRequestSize, aTotal, aList);
         }
 
         /// <summary>
@@ -94,16 +92,15 @@ namespace RUCS2017DatasourceEfficy
 
                 try
                 {
-                    // scomp and spers must already hold the SOAP responses. They are filled by
-                    // LoginCompany and LoginPerson, which only GetTotal calls here, so GetTotal
-                    // has to run first.
-                    XDocument doc1 = XDocument.Parse(scomp);
+                    // _companiesResponse and _contactsResponse must already hold the SOAP responses.
+                    // They are filled by LoginCompany and LoginPerson, which only GetTotal calls
+                    // here, so GetTotal has to run first.
+                    XDocument doc1 = XDocument.Parse(_companiesResponse);
                     IEnumerable<string[]> query1 = from c in doc1.Root.Descendants("row")
                         select new[] { c.Element("K_COMPANY").Value, c.Element("NAME").Value,
                         c.Element("PHONE1").Value, c.Element("PHONE2").Value,
                         c.Element("PHONE3").Value };
-                    List<string[]> companies = new List<string[]>();
-                    companies = query1.ToList();
+                    List<string[]> companies = query1.ToList();
                     // A later call goes on after the rows that the calls before it read.
                     int rowsRead = countTotal;
                     foreach (string[] rec in companies.Skip(rowsRead))
@@ -136,19 +133,17 @@ namespace RUCS2017DatasourceEfficy
 
                     // Companies are always processed before contacts, so that _compPhoneNumbers is
                     // complete before contact numbers are checked against it.
-                    XDocument doc2 = XDocument.Parse(spers); // returns user info, see LoginPerson()
+                    XDocument doc2 = XDocument.Parse(_contactsResponse); // returns user info, see LoginPerson()
                     _compPhoneNumbers.Sort();
                     IEnumerable<string[]> query2 = from p in doc2.Root.Descendants("row")
                         select new[] { p.Element("K_CONTACT").Value, p.Element("FIRSTNAME").Value,
                         p.Element("MIDDLENAME").Value, p.Element("NAME").Value,
                         p.Element("PHONE1").Value, p.Element("PHONE2").Value,
                         p.Element("PHONE3").Value };
-                    List<string> persons = new List<string>();
                     foreach (var person in query2.Skip(Math.Max(0, rowsRead - companies.Count)))
                     {
-                        persons = person.ToList();
-                        string[] persRecord = ContactRecordPerson(persons[0], persons[1], persons[2], persons[3],
-                            persons[4], persons[5], persons[6]);
+                        string[] persRecord = ContactRecordPerson(person[0], person[1], person[2], person[3],
+                            person[4], person[5], person[6]);
                         countTotal++;
                         if (persRecord == null)
                         {
@@ -447,12 +442,12 @@ namespace RUCS2017DatasourceEfficy
             }
             else if (mSettings.Url.StartsWith("http://"))
             {
-                var httpurl = (mSettings.Url).Remove(0, 7);
+                var httpurl = mSettings.Url.Remove(0, 7);
                 _database = httpurl.Split('.')[0];
             }
             else if (mSettings.Url.StartsWith("https://"))
             {
-                var httpurl = (mSettings.Url).Remove(0, 8);
+                var httpurl = mSettings.Url.Remove(0, 8);
                 _database = httpurl.Split('.')[0];
             }
             else
@@ -469,12 +464,12 @@ namespace RUCS2017DatasourceEfficy
         {
             int companyCount = 0;
             int personCount = 0;
-            // This performs both SOAP calls and keeps the raw responses in scomp and spers for
-            // AddDatasourceRowsContacts.
+            // This performs both SOAP calls and keeps the raw responses in _companiesResponse and
+            // _contactsResponse for AddDatasourceRowsContacts.
             LoginCompany();
-            XDocument doc1 = XDocument.Parse(scomp);
+            XDocument doc1 = XDocument.Parse(_companiesResponse);
             IEnumerable<string> query1 = from c in doc1.Root.Descendants("row")
-                select (string)c.Element("K_COMPANY").Value;
+                select c.Element("K_COMPANY").Value;
 
             List<string> companies = new List<string>();
             foreach (string company in query1)
@@ -485,9 +480,9 @@ namespace RUCS2017DatasourceEfficy
             companyCount = companies.Count();
 
             LoginPerson();
-            XDocument doc2 = XDocument.Parse(spers);
+            XDocument doc2 = XDocument.Parse(_contactsResponse);
             IEnumerable<string> query2 = from p in doc2.Root.Descendants("row")
-                select (string)p.Element("K_CONTACT").Value;
+                select p.Element("K_CONTACT").Value;
 
             List<string> persons = new List<string>();
             foreach (string person in query2)
@@ -499,8 +494,7 @@ namespace RUCS2017DatasourceEfficy
 
             // Counts every row returned, including rows that will later be skipped for missing
             // numbers. This matches how countTotal is incremented.
-            int? total = companyCount + personCount;
-            return total;
+            return companyCount + personCount;
         }
 
         /// <summary>
@@ -510,8 +504,6 @@ namespace RUCS2017DatasourceEfficy
         /// </summary>
         protected void LoginCompany()
         {
-            #region
-
             // Each call logs on, runs one SQL query and logs off within a single envelope.
             HttpWebRequest request = (HttpWebRequest) WebRequest.Create(mSettings.Url + "/SOAP?SS_ID=1");
             request.Headers.Add("SOAP:Action");
@@ -546,13 +538,13 @@ namespace RUCS2017DatasourceEfficy
             using (WebResponse response = request.GetResponse())
             using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
             {
-                scomp = streamReader.ReadToEnd();
+                _companiesResponse = streamReader.ReadToEnd();
             }
             // A SOAP fault is raised with the server's own message.
-            if (scomp.Contains("faultstring"))
+            if (_companiesResponse.Contains("faultstring"))
             {
                 var fault = new XmlDocument();
-                fault.LoadXml(scomp);
+                fault.LoadXml(_companiesResponse);
                 var node = fault.GetElementsByTagName("faultstring");
                 var message = node[0].InnerText;
                 throw new ArgumentException(message);
@@ -560,12 +552,10 @@ namespace RUCS2017DatasourceEfficy
 
             // Any occurrence of "Error" in the response, including inside company data, is treated
             // as a failed request.
-            if (scomp.Contains("Error"))
+            if (_companiesResponse.Contains("Error"))
             {
                 throw new ArgumentException("Something went wrong. Please check the URL.");
             }
-
-            #endregion
         }
 
         /// <summary>
@@ -573,8 +563,6 @@ namespace RUCS2017DatasourceEfficy
         /// </summary>
         protected void LoginPerson()
         {
-            #region
-
             // Same envelope as LoginCompany but queries CONTACTS. Unlike LoginCompany, there is no
             // "Error" check.
             HttpWebRequest request = (HttpWebRequest) WebRequest.Create(mSettings.Url + "/SOAP?SS_ID=1");
@@ -607,19 +595,17 @@ namespace RUCS2017DatasourceEfficy
             using (WebResponse response = request.GetResponse())
             using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
             {
-                spers = streamReader.ReadToEnd();
+                _contactsResponse = streamReader.ReadToEnd();
             }
             // A SOAP fault is raised with the server's own message.
-            if (spers.Contains("faultstring"))
+            if (_contactsResponse.Contains("faultstring"))
             {
                 var fault = new XmlDocument();
-                fault.LoadXml(spers);
+                fault.LoadXml(_contactsResponse);
                 var node = fault.GetElementsByTagName("faultstring");
                 var message = node[0].InnerText;
                 throw new ArgumentException(message);
             }
-
-            #endregion
         }
     }
 }
