@@ -587,17 +587,17 @@ namespace RUCS2017DatasourceExactOnline2022
                 if (data != null)
                 {
                     JToken results = data["results"];
-                    List<DivisionItem> l = new List<DivisionItem>();
+                    List<DivisionItem> divisions = new List<DivisionItem>();
                     foreach (JToken item in results)
                     {
-                        l.Add(new DivisionItem
+                        divisions.Add(new DivisionItem
                         {
                             Name = item["Description"].ToString(),
                             Division = item["Code"].ToString()
                         });
                     }
 
-                    return l.OrderBy(d => d.Name).ToList();
+                    return divisions.OrderBy(d => d.Name).ToList();
                 }
                 else
                     throw new Exception("GetDivisions invalid response: " + responseBody);
@@ -737,21 +737,21 @@ namespace RUCS2017DatasourceExactOnline2022
                 using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, false))
                 if (registryKey != null)
                 {
-                    string cValueName1 = IntegrationGuid + "_accesstoken";
-                    string cValueName2 = IntegrationGuid + "_accesstokenexpires";
-                    string cValueName3 = IntegrationGuid + "_refreshtoken";
-                    string cValueName4 = IntegrationGuid + "_initialrefreshtoken";
+                    string accessTokenValueName = IntegrationGuid + "_accesstoken";
+                    string accessTokenExpiresValueName = IntegrationGuid + "_accesstokenexpires";
+                    string refreshTokenValueName = IntegrationGuid + "_refreshtoken";
+                    string initialRefreshTokenValueName = IntegrationGuid + "_initialrefreshtoken";
 
                     string[] valueNames = registryKey.GetValueNames();
 
-                    aAccessToken = valueNames.Contains(cValueName1) ? RUCS2017Protection.UnencryptRegistry(registryKey.GetValue(cValueName1).ToString(), "") : "";
-                    string accessTokenExpires = valueNames.Contains(cValueName2) ? registryKey.GetValue(cValueName2).ToString() : "";
+                    aAccessToken = valueNames.Contains(accessTokenValueName) ? RUCS2017Protection.UnencryptRegistry(registryKey.GetValue(accessTokenValueName).ToString(), "") : "";
+                    string accessTokenExpires = valueNames.Contains(accessTokenExpiresValueName) ? registryKey.GetValue(accessTokenExpiresValueName).ToString() : "";
                     // The expiry is stored as DateTime.ToBinary, which keeps the Kind, so a local
                     // time reads back as local time. A missing value gives MinValue, which forces
                     // a refresh.
                     aAccessTokenExpires = string.IsNullOrEmpty(accessTokenExpires) ? DateTime.MinValue : DateTime.FromBinary(long.Parse(accessTokenExpires));
-                    aRefreshToken = valueNames.Contains(cValueName3) ? RUCS2017Protection.UnencryptRegistry(registryKey.GetValue(cValueName3).ToString(), "") : "";
-                    aInitialRefreshToken = valueNames.Contains(cValueName4) ? RUCS2017Protection.UnencryptRegistry(registryKey.GetValue(cValueName4).ToString(), "") : "";
+                    aRefreshToken = valueNames.Contains(refreshTokenValueName) ? RUCS2017Protection.UnencryptRegistry(registryKey.GetValue(refreshTokenValueName).ToString(), "") : "";
+                    aInitialRefreshToken = valueNames.Contains(initialRefreshTokenValueName) ? RUCS2017Protection.UnencryptRegistry(registryKey.GetValue(initialRefreshTokenValueName).ToString(), "") : "";
                 }
             }
             catch (Exception e)
@@ -773,18 +773,18 @@ namespace RUCS2017DatasourceExactOnline2022
                 using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, true) ?? Microsoft.Win32.Registry.LocalMachine.CreateSubKey(cTokensRegistryKey, true))
                 if (registryKey != null)
                 {
-                    string cValueName1 = IntegrationGuid + "_accesstoken";
-                    string cValueName2 = IntegrationGuid + "_accesstokenexpires";
-                    string cValueName3 = IntegrationGuid + "_refreshtoken";
+                    string accessTokenValueName = IntegrationGuid + "_accesstoken";
+                    string accessTokenExpiresValueName = IntegrationGuid + "_accesstokenexpires";
+                    string refreshTokenValueName = IntegrationGuid + "_refreshtoken";
 
-                    registryKey.SetValue(cValueName1, RUCS2017Protection.EncryptRegistry(aAccessToken, ""));
-                    registryKey.SetValue(cValueName2, aAccessTokenExpires.ToBinary());
-                    registryKey.SetValue(cValueName3, RUCS2017Protection.EncryptRegistry(aRefreshToken, ""));
+                    registryKey.SetValue(accessTokenValueName, RUCS2017Protection.EncryptRegistry(aAccessToken, ""));
+                    registryKey.SetValue(accessTokenExpiresValueName, aAccessTokenExpires.ToBinary());
+                    registryKey.SetValue(refreshTokenValueName, RUCS2017Protection.EncryptRegistry(aRefreshToken, ""));
 
                     if (!string.IsNullOrEmpty(aInitialRefreshToken))
                     {
-                        string cValueName4 = IntegrationGuid + "_initialrefreshtoken";
-                        registryKey.SetValue(cValueName4, RUCS2017Protection.EncryptRegistry(aInitialRefreshToken, ""));
+                        string initialRefreshTokenValueName = IntegrationGuid + "_initialrefreshtoken";
+                        registryKey.SetValue(initialRefreshTokenValueName, RUCS2017Protection.EncryptRegistry(aInitialRefreshToken, ""));
                     }
                 }
             }
