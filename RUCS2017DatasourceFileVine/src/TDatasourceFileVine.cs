@@ -125,16 +125,16 @@ namespace RUCS2017DatasourceFileVine
 						mContactsIndex++;
 
 						// Create a normalized link to the contact in FileVine
-						string extnalID = "";
+						string externalId = "";
 						JObject nativeId = (JObject)item["personId"];
 						if (nativeId != null)
 						{
-							extnalID = (string)nativeId["native"] ?? "";
+							externalId = (string)nativeId["native"] ?? "";
 						}
 
 						// Contacts without a native person id get no row, because the id is needed
 						// for the link and the identifier. They are still counted.
-						if (!String.IsNullOrEmpty(extnalID))
+						if (!String.IsNullOrEmpty(externalId))
 						{
 							// Format the phones to a single list
 							HashSet<string> phoneNumbers = new HashSet<string>();
@@ -168,7 +168,7 @@ namespace RUCS2017DatasourceFileVine
 							}
 
 							// Setup link attributes
-							string popUpUri = mBaseUrl + "/#/addressbook/" + mOrgId + "/contact/" + extnalID;
+							string popUpUri = mBaseUrl + "/#/addressbook/" + mOrgId + "/contact/" + externalId;
 							string organisation = (string)item["fromCompany"] ?? "";
 
 							// Export a contact record for each phone number
@@ -185,7 +185,7 @@ namespace RUCS2017DatasourceFileVine
 									contact.Add(city);         // City
 									contact.Add("");           // Country
 									contact.Add(popUpUri);     // PopUpUri
-									contact.Add(extnalID);     // Identifier
+									contact.Add(externalId);     // Identifier
 									contact.Add("Contact");    // Type
 									// The value order must match the field order in
 									// CreateDatasourceFields. Every value is trimmed, and Country
