@@ -1,6 +1,6 @@
 // Stand-in for the XML-RPC.NET client library (CookComputing.XmlRpc), which no package registry
-// here serves. Only the members that 008's Models call, written from those calls: real XML-RPC
-// method calls sent by HTTP POST with HttpWebRequest.
+// here serves. Only the members that RUCS2017DatasourceOdoo's Models call, written from those
+// calls: real XML-RPC method calls sent by HTTP POST with HttpWebRequest.
 using System;
 using System.Collections;
 using System.Globalization;

@@ -14,7 +14,7 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// The 001 library through the example's contacts datasource (5 records in 2 endpoints).
+    /// The BravaLor.Datasources library through the example's contacts datasource (5 records in 2 endpoints).
     /// </summary>
     public class Rus2015Tests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// SoldeDex (003) through TDatasourceBase, the way the scheduler drives it.
+    /// SoldeDex through TDatasourceBase, the way the scheduler drives it.
     /// </summary>
     public class SoldeDexTests
     {
