@@ -49,7 +49,7 @@ namespace RUCS2017DatasourceOdoo
             try
             {
                 // The search domain is a list of conditions; id > 0 matches every partner record.
-                string[][][] Params = new string[][][]
+                string[][][] domain = new string[][][]
                 {
                     new string[][]
                     {
@@ -57,20 +57,20 @@ namespace RUCS2017DatasourceOdoo
                     }
                 };
 
-                object Params2;
+                object keywordArguments;
 
-                // Params2 is sent as the keyword-argument struct of execute_kw. Its fields entry
-                // keeps the response to the columns read below.
+                // keywordArguments is sent as the keyword-argument struct of execute_kw. Its fields
+                // entry keeps the response to the columns read below.
                 if (aRequestSize > 100)
                 {
-                    Params2 = new
+                    keywordArguments = new
                     {
                         fields = new string[] { "name", "phone", "mobile", "display_name", "id" }
                     };
                 }
                 else
                 {
-                    Params2 = new
+                    keywordArguments = new
                     {
                         fields = new string[] { "name", "phone", "mobile", "display_name", "id" },
                         limit = 500
@@ -78,29 +78,27 @@ namespace RUCS2017DatasourceOdoo
 
                 }
 
-                OdooSearchRead Models2 = new OdooSearchRead();
+                OdooSearchRead searchRead = new OdooSearchRead();
                 // The Url set here replaces the relative path in the class attribute, so the
                 // endpoint follows the configured server.
-                Models2.Url = mSettings.url + "/xmlrpc/2/object";
-                var Databases2 = Models2.GetRecords(mSettings.database, mLoginId, mSettings.password, "res.partner", "search_read", Params, Params2);
+                searchRead.Url = mSettings.url + "/xmlrpc/2/object";
+                var partners = searchRead.GetRecords(mSettings.database, mLoginId, mSettings.password, "res.partner", "search_read", domain, keywordArguments);
 
                 int i = 0;
 
-                foreach (XmlRpcStruct database in Databases2)
+                foreach (XmlRpcStruct partner in partners)
                 {
                     // Counts every returned record, including skipped ones, so progress is
                     // reported against the full result length.
                     ++i;
 
-                    Hashtable database2 = database;                    
-                    
-                    string id = HashtableItem(database2, "id");
-                    string name = HashtableItem(database2, "name");                    
-                    string display_name = HashtableItem(database2, "display_name");
+                    string id = HashtableItem(partner, "id");
+                    string name = HashtableItem(partner, "name");                    
+                    string display_name = HashtableItem(partner, "display_name");
                     // An unset field arrives as XML-RPC boolean false, whose ToString is "False",
                     // so the checks below turn it into an empty string.
-                    string mobile = HashtableItem(database2, "mobile").Trim();
-                    string phone = HashtableItem(database2, "phone").Trim();
+                    string mobile = HashtableItem(partner, "mobile").Trim();
+                    string phone = HashtableItem(partner, "phone").Trim();
                     if (phone.Equals("False", StringComparison.OrdinalIgnoreCase))
                     {
                         phone = "";
@@ -132,7 +130,7 @@ namespace RUCS2017DatasourceOdoo
                         // produced a row, so some multiples of 100 report nothing.
                         if (i % 100 == 0)
                         {
-                            FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, i, Databases2.Length);
+                            FireProgressInfoEvent(TDatasourceStatusEnum.DownloadData, i, partners.Length);
                         }
                     }
                 }
@@ -291,14 +289,14 @@ namespace RUCS2017DatasourceOdoo
         {
             try
             {
-                string[] Params = { };
-                Authentication Models1 = new Authentication();
-                Models1.Url = mSettings.url + "/xmlrpc/2/common";
-                object LoginId = Models1.GetID(mSettings.database, mSettings.user, mSettings.password, Params);
-                FireLogEvent(TDatasourceLogLevelEnum.Info, "Login result: " + LoginId.ToString());
+                string[] userAgentEnv = { };
+                Authentication authentication = new Authentication();
+                authentication.Url = mSettings.url + "/xmlrpc/2/common";
+                object loginResult = authentication.GetID(mSettings.database, mSettings.user, mSettings.password, userAgentEnv);
+                FireLogEvent(TDatasourceLogLevelEnum.Info, "Login result: " + loginResult.ToString());
                 // The uid is stored as text and later sent as the uid argument. A wrong user or
                 // password gives false, which leaves the login id empty.
-                mLoginId = (LoginId is bool) ? "" : LoginId.ToString();
+                mLoginId = (loginResult is bool) ? "" : loginResult.ToString();
             }
             catch (XmlRpcFaultException e)
             {

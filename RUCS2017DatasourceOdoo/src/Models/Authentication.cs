@@ -11,8 +11,8 @@ namespace RUCS2017DatasourceOdoo.Models
     internal class Authentication : XmlRpcClientProtocol
     {
         [XmlRpcMethod("authenticate")]
-        public Object GetID(string db, string username, string password, string[] test)
-              => Invoke(nameof(GetID), new object[] { db, username, password, test });
+        public Object GetID(string db, string username, string password, string[] userAgentEnv)
+              => Invoke(nameof(GetID), new object[] { db, username, password, userAgentEnv });
 
 
     }

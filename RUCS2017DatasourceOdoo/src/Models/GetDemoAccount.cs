@@ -11,8 +11,7 @@ namespace RUCS2017DatasourceOdoo.Models
     internal class GetDemoAccount : XmlRpcClientProtocol
     {
         [XmlRpcMethod("start")]
-        public XmlRpcStruct
-getAccount()
-          => (XmlRpcStruct)Invoke(nameof(getAccount), new object[] { });
+        public XmlRpcStruct GetAccount()
+          => (XmlRpcStruct)Invoke(nameof(GetAccount), new object[] { });
     }
 }

@@ -6,12 +6,12 @@ namespace RUCS2017DatasourceOdoo.Models
     internal class OdooSearchRead : XmlRpcClientProtocol
     {
         /// <summary>
-        /// The domain is passed positionally and Params2 as the keyword struct. The reply must be
-        /// an array of structs, or the cast throws.
+        /// The domain is passed positionally and keywordArguments as the keyword struct. The reply
+        /// must be an array of structs, or the cast throws.
         /// </summary>
         [XmlRpcMethod("execute_kw")]
         public XmlRpcStruct[] GetRecords
-          (string db, string uid, string password, string modelName, string methodName, string[][][] Params, object Params2)
-          => (XmlRpcStruct[])Invoke(nameof(GetRecords), new object[] { db, uid, password, modelName, methodName, Params, Params2 });
+          (string db, string uid, string password, string modelName, string methodName, string[][][] domain, object keywordArguments)
+          => (XmlRpcStruct[])Invoke(nameof(GetRecords), new object[] { db, uid, password, modelName, methodName, domain, keywordArguments });
     }
 }
