@@ -368,7 +368,7 @@ namespace RUCS2017DatasourceQuickbooks
       #endregion API call
 
       #region Parse API call
-      bool lClientsAvailable = false;
+      bool lEmployeesAvailable = false;
 
       using (var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
       using (var responseStream = httpResponse.GetResponseStream())
@@ -382,7 +382,7 @@ namespace RUCS2017DatasourceQuickbooks
         {
           foreach (var lEmployee in lQueryResponse.Employee)
           {
-            lClientsAvailable = true;
+            lEmployeesAvailable = true;
             try
             {
               if (lEmployee != null)
@@ -429,7 +429,7 @@ namespace RUCS2017DatasourceQuickbooks
         }
       }
 
-      if (lClientsAvailable)
+      if (lEmployeesAvailable)
       {
         // Continue with next 100
         mEmployeeStart += 100;
