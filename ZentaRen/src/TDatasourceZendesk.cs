@@ -101,7 +101,6 @@ namespace ZentaRen
     string responseText = sr.ReadToEnd();
     JObject result = JObject.Parse(responseText);
     JArray userarray = (JArray)result["users"];
-    int count = userarray.Count;
     foreach (JToken item in userarray)
     {
      JObject obj = (JObject)item;
@@ -334,9 +333,9 @@ namespace ZentaRen
    {
     Response = (HttpWebResponse)Request.GetResponse();
    }
-   catch (WebException Exception) when(Exception.Status == WebExceptionStatus.ProtocolError)
+   catch (WebException webException) when(webException.Status == WebExceptionStatus.ProtocolError)
    {
-    if (Exception.Response is HttpWebResponse ErrorResponse)
+    if (webException.Response is HttpWebResponse ErrorResponse)
     {
      switch (ErrorResponse.StatusCode)
      {
