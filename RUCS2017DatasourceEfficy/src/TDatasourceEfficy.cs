@@ -95,12 +95,12 @@ namespace RUCS2017DatasourceEfficy
                     // _companiesResponse and _contactsResponse must already hold the SOAP responses.
                     // They are filled by LoginCompany and LoginPerson, which only GetTotal calls
                     // here, so GetTotal has to run first.
-                    XDocument doc1 = XDocument.Parse(_companiesResponse);
-                    IEnumerable<string[]> query1 = from c in doc1.Root.Descendants("row")
+                    XDocument companiesDoc = XDocument.Parse(_companiesResponse);
+                    IEnumerable<string[]> companyRows = from c in companiesDoc.Root.Descendants("row")
                         select new[] { c.Element("K_COMPANY").Value, c.Element("NAME").Value,
                         c.Element("PHONE1").Value, c.Element("PHONE2").Value,
                         c.Element("PHONE3").Value };
-                    List<string[]> companies = query1.ToList();
+                    List<string[]> companies = companyRows.ToList();
                     // A later call goes on after the rows that the calls before it read.
                     int rowsRead = countTotal;
                     foreach (string[] rec in companies.Skip(rowsRead))
@@ -133,14 +133,14 @@ namespace RUCS2017DatasourceEfficy
 
                     // Companies are always processed before contacts, so that _compPhoneNumbers is
                     // complete before contact numbers are checked against it.
-                    XDocument doc2 = XDocument.Parse(_contactsResponse); // returns user info, see LoginPerson()
+                    XDocument contactsDoc = XDocument.Parse(_contactsResponse); // returns user info, see LoginPerson()
                     _compPhoneNumbers.Sort();
-                    IEnumerable<string[]> query2 = from p in doc2.Root.Descendants("row")
+                    IEnumerable<string[]> contactRows = from p in contactsDoc.Root.Descendants("row")
                         select new[] { p.Element("K_CONTACT").Value, p.Element("FIRSTNAME").Value,
                         p.Element("MIDDLENAME").Value, p.Element("NAME").Value,
                         p.Element("PHONE1").Value, p.Element("PHONE2").Value,
                         p.Element("PHONE3").Value };
-                    foreach (var person in query2.Skip(Math.Max(0, rowsRead - companies.Count)))
+                    foreach (var person in contactRows.Skip(Math.Max(0, rowsRead - companies.Count)))
                     {
                         string[] persRecord = ContactRecordPerson(person[0], person[1], person[2], person[3],
                             person[4], person[5], person[6]);
@@ -467,12 +467,12 @@ namespace RUCS2017DatasourceEfficy
             // This performs both SOAP calls and keeps the raw responses in _companiesResponse and
             // _contactsResponse for AddDatasourceRowsContacts.
             LoginCompany();
-            XDocument doc1 = XDocument.Parse(_companiesResponse);
-            IEnumerable<string> query1 = from c in doc1.Root.Descendants("row")
+            XDocument companiesDoc = XDocument.Parse(_companiesResponse);
+            IEnumerable<string> companyRows = from c in companiesDoc.Root.Descendants("row")
                 select c.Element("K_COMPANY").Value;
 
             List<string> companies = new List<string>();
-            foreach (string company in query1)
+            foreach (string company in companyRows)
             {
                 companies.Add(company);
             }
@@ -480,12 +480,12 @@ namespace RUCS2017DatasourceEfficy
             companyCount = companies.Count();
 
             LoginPerson();
-            XDocument doc2 = XDocument.Parse(_contactsResponse);
-            IEnumerable<string> query2 = from p in doc2.Root.Descendants("row")
+            XDocument contactsDoc = XDocument.Parse(_contactsResponse);
+            IEnumerable<string> contactRows = from p in contactsDoc.Root.Descendants("row")
                 select p.Element("K_CONTACT").Value;
 
             List<string> persons = new List<string>();
-            foreach (string person in query2)
+            foreach (string person in contactRows)
             {
                 persons.Add(person);
             }
